@@ -80,7 +80,7 @@ public sealed class ClienteApi
         var cuerpo = (campos ?? []).ToJsonString(Opciones);
         // The token is read once, before the loop, so every retry sends the same credential even
         // if the store changes meanwhile.
-        var token = autenticada ? _almacen.Leer()?.Token : null;
+        var token = autenticada ? _almacen.Leer() : null;
 
         for (var intento = 1; ; intento++)
         {
@@ -153,6 +153,7 @@ public sealed class ClienteApi
             (502, "no_enviado") => TipoError.NoEnviado,   // 502: «no se ha ido ninguno», no «sin red»
             (401, "codigo_mal") or (400, "codigo") => TipoError.CodigoMal,
             (401, "token") => TipoError.Token,           // 18.16a nº13: un «revocado» no es un «token mal pegado»
+            (401, _) => TipoError.Licencia,              // la licencia que la nube no conoce: hay que volver a entrar
             (402, _) => TipoError.SinPlan,
             (429, _) => TipoError.Tope,
             (413, _) => TipoError.DemasiadoGrande,

@@ -25,8 +25,8 @@ public static class Entra
         Pkce.Empezar(Base + "authorize", clienteId, $"http://localhost:{puerto}/");
 
     /// <summary>
-    /// Returns null when no ID token comes back; the "microsoft" label is handed to Pkce.IdToken.
+    /// The "microsoft" label is handed to Pkce.IdToken, which throws when no ID token comes back.
     /// </summary>
-    public static Task<string?> IdToken(Pkce.Peticion p, string vuelta, HttpClient http, CancellationToken ct = default, string clienteId = ClienteId) =>
+    public static Task<string> IdToken(Pkce.Peticion p, string vuelta, HttpClient http, CancellationToken ct = default, string clienteId = ClienteId) =>
         Pkce.IdToken(Base + "token", clienteId, "microsoft", p, vuelta, http, ct);
 }

@@ -32,7 +32,7 @@ public static class Google
         texto != null && texto.StartsWith(Esquema + ":", StringComparison.OrdinalIgnoreCase);
 
     /// <inheritdoc cref="Pkce.IdToken"/>
-    public static Task<string?> IdToken(Pkce.Peticion p, string vuelta, HttpClient http, CancellationToken ct = default) =>
+    public static Task<string> IdToken(Pkce.Peticion p, string vuelta, HttpClient http, CancellationToken ct = default) =>
         Pkce.IdToken("https://oauth2.googleapis.com/token", ClienteId, "google", p, vuelta, http, ct);
 
     // ---- Cliente de escritorio: redirección a localhost y secreto propio ----
@@ -45,7 +45,7 @@ public static class Google
         Pkce.Empezar("https://accounts.google.com/o/oauth2/v2/auth", clienteId, $"http://localhost:{puerto}/");
 
     /// <inheritdoc cref="Pkce.IdToken"/>
-    public static Task<string?> IdTokenEscritorio(Pkce.Peticion p, string vuelta, HttpClient http, CancellationToken ct = default,
+    public static Task<string> IdTokenEscritorio(Pkce.Peticion p, string vuelta, HttpClient http, CancellationToken ct = default,
                                                   string clienteId = ClienteEscritorio, string secreto = SecretoEscritorio) =>
         Pkce.IdToken("https://oauth2.googleapis.com/token", clienteId, "google", p, vuelta, http, ct, secreto);
 }

@@ -35,11 +35,11 @@ public sealed class Nube
             {
                 ["reunionId"] = Id(id),
                 ["titulo"] = "",
-                ["inicio"] = inicio.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                ["inicio"] = inicio.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
                 ["borrarAudio"] = true,
                 ["variante"] = api.Identidad.Variante,
             },
-            con3: true, ct, reintentar: true);
+            autenticada: true, ct, reintentar: true);
 
     public async Task Subir(Trozo trozo, CancellationToken ct = default)
     {
@@ -125,7 +125,7 @@ public sealed class Nube
                         ["capturas"] = 0,
                     },
                     JsonApp.Default.RespuestaEstado,
-                    con3: true,
+                    autenticada: true,
                     ct);
 
                 // The meeting is marked closed as soon as the close call succeeds, before any
@@ -141,7 +141,7 @@ public sealed class Nube
                         await api.LlamarEnBruto(
                             "reunion_reintentar",
                             new JsonObject { ["reunionId"] = Id(id) },
-                            con3: true,
+                            autenticada: true,
                             ct,
                             reintentar: true);
                     }
@@ -193,7 +193,7 @@ public sealed class Nube
             "reunion_estado",
             new JsonObject { ["reunionId"] = Id(id) },
             JsonApp.Default.RespuestaEstado,
-            con3: true,
+            autenticada: true,
             ct);
 
         // A finished state is recorded locally as "lista" as a side effect of polling.
@@ -203,13 +203,13 @@ public sealed class Nube
         return avance;
     }
 
-    public async Task<ActaLista?> Acta(Guid id, CancellationToken ct = default)
+    public async Task<ActaLista> Acta(Guid id, CancellationToken ct = default)
     {
         var r = await api.Llamar(
             "acta",
             new JsonObject { ["reunionId"] = Id(id) },
             JsonApp.Default.RespuestaActa,
-            con3: true,
+            autenticada: true,
             ct);
         return r.Acta;
     }
@@ -219,7 +219,7 @@ public sealed class Nube
         => api.LlamarEnBruto(
             "reunion_reintentar",
             new JsonObject { ["reunionId"] = Id(id) },
-            con3: true,
+            autenticada: true,
             ct,
             reintentar: true);
 
@@ -230,7 +230,7 @@ public sealed class Nube
             "acta_guardar",
             new JsonObject { ["acta"] = System.Text.Json.JsonSerializer.SerializeToNode(acta, JsonApp.Default.ActaLista) },
             JsonApp.Default.RespuestaActa,
-            con3: true,
+            autenticada: true,
             ct);
         return r.Acta;
     }
@@ -249,7 +249,7 @@ public sealed class Nube
                 ["respuesta"] = respuesta,
             },
             JsonApp.Default.RespuestaActa,
-            con3: true,
+            autenticada: true,
             ct);
         return r.Acta;
     }
@@ -328,7 +328,7 @@ public sealed class Nube
                 "transcripcion",
                 new JsonObject { ["reunionId"] = Id(id), ["desde"] = desde },
                 JsonApp.Default.RespuestaTranscripcion,
-                con3: true,
+                autenticada: true,
                 ct);
 
             // An expired transcript is reported as Caducada even if earlier pages were read.
@@ -367,7 +367,7 @@ public sealed class Nube
                 ["que"] = Exportacion.Clave(que),
                 ["formato"] = Exportacion.Clave(formato),
             },
-            con3: true,
+            autenticada: true,
             ct,
             reintentar: true);
 
@@ -403,7 +403,7 @@ public sealed class Nube
             "reunion_estado",
             new JsonObject { ["reunionId"] = Id(id) },
             JsonApp.Default.RespuestaEstado,
-            con3: true,
+            autenticada: true,
             ct);
         return r.Audio();
     }
@@ -422,7 +422,7 @@ public sealed class Nube
                 ["dias"] = (int)plazo,
             },
             JsonApp.Default.RespuestaAudioConservado,
-            con3: true,
+            autenticada: true,
             ct);
         return r.AudioCaduca;
     }
@@ -436,7 +436,7 @@ public sealed class Nube
             "audio_descargar",
             new JsonObject { ["reunionId"] = Id(id) },
             JsonApp.Default.RespuestaAudioDescarga,
-            con3: true,
+            autenticada: true,
             ct);
 
         return new AudioServidor(r.Caduca, TrozosDescarga(r.Mic), TrozosDescarga(r.Sistema));
@@ -457,7 +457,7 @@ public sealed class Nube
         => api.LlamarEnBruto(
             "reunion_borrar",
             new JsonObject { ["reunionId"] = Id(id) },
-            con3: true,
+            autenticada: true,
             ct,
             reintentar: true);
 
@@ -475,7 +475,7 @@ public sealed class Nube
         JsonObject listo,
         CancellationToken ct)
     {
-        var sitio = await api.Llamar(pedir, campos, JsonApp.Default.RespuestaSubida, con3: true, ct);
+        var sitio = await api.Llamar(pedir, campos, JsonApp.Default.RespuestaSubida, autenticada: true, ct);
 
         try
         {
@@ -491,7 +491,7 @@ public sealed class Nube
 
             // Confirmation runs only after the PUT returned success. A failed PUT leaves the chunk
             // unconfirmed.
-            await api.LlamarEnBruto(confirmar, listo, con3: true, ct, reintentar: true);
+            await api.LlamarEnBruto(confirmar, listo, autenticada: true, ct, reintentar: true);
         }
         catch (System.Text.Json.JsonException)
         {

@@ -7,7 +7,7 @@ public static class Pistas
     public static string Nombre(this Pista pista) => pista == Pista.Mic ? "mic" : "sistema";
 
     /// <summary>La pista de un nombre del acta</summary>
-    public static Pista? Leer(string nombre) => nombre switch
+    public static Pista? Leer(string? nombre) => nombre switch
     {
         "mic" => Pista.Mic,
         "sistema" or "system" => Pista.Sistema,

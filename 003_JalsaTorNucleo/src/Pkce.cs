@@ -53,7 +53,7 @@ public static class Pkce
     {
         var consulta = Consulta(vuelta);
         if (consulta.TryGetValue("error", out var error))
-            throw new ErrorNube(error == "access_denied" ? TipoError.PermisoNube : TipoError.Token, error);
+            throw new ErrorNube(error == "access_denied" ? TipoError.Cancelado : TipoError.Token, error);
         // A missing state is rejected just like a wrong one; the fixed-time comparison doesn't
         // reveal how many leading characters match.
         if (!consulta.TryGetValue("state", out var estado) ||

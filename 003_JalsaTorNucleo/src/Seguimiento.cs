@@ -34,6 +34,9 @@ public sealed class Seguimiento
 
     private CarpetaTrozos Carpeta => _nube.Carpeta;
 
+    /// <summary>Si el último <see cref="Cerrar"/> dejó trozos fuera por el máximo de la reunión.</summary>
+    public bool TopeAlcanzado { get; private set; }
+
     /// <summary>
     /// Crea la reunión en el servidor, una sola vez. La hora es la de creación de su carpeta,
     /// o la de ahora si la carpeta no existe.
@@ -88,12 +91,13 @@ public sealed class Seguimiento
     /// </summary>
     public async Task Cerrar(Guid id, CancellationToken ct = default)
     {
+        TopeAlcanzado = false;
         await Crear(id, ct);
         // Only a meeting-cap rejection is swallowed; any other error stops the close so nothing is
         // closed with chunks missing.
         foreach (var pendiente in Carpeta.Trozos(id).Where(t => !Carpeta.EstaSubido(t)))
             try { await Subir(pendiente, ct); }
-            catch (ErrorNube e) when (Nube.EsTopeDeReunion(e)) { /* no entró: la reunión se lleva igual */ }
+            catch (ErrorNube e) when (Nube.EsTopeDeReunion(e)) { TopeAlcanzado = true; /* no entró: la reunión se lleva igual */ }
 
         // Closed only after every pending chunk was tried.
         await _nube.Cerrar(id, ct);
