@@ -30,6 +30,16 @@ public sealed class Temporal : IDisposable
         return [.. Enumerable.Repeat(trama, cuantas).SelectMany(t => t)];
     }
 
+    /// <summary>Un archivo de audio hecho con ffmpeg: un tono en estéreo, o bytes que no son audio.</summary>
+    public string Audio(string nombre, double segundos)
+    {
+        var ruta = Path.Combine(Ruta, nombre);
+        var proceso = System.Diagnostics.Process.Start("ffmpeg", ["-v", "error", "-y", "-f", "lavfi", "-i",
+            $"sine=frequency=300:sample_rate=44100:duration={segundos.ToString(System.Globalization.CultureInfo.InvariantCulture)}", "-ac", "2", ruta]);
+        proceso.WaitForExit();
+        return ruta;
+    }
+
     /// <summary>Deja un trozo de <paramref name="segundos"/> (en tramas enteras) en la carpeta.</summary>
     public static Trozo Trozo(CarpetaTrozos carpeta, Guid id, Pista pista, int indice, double segundos)
     {
