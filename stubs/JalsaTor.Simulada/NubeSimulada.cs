@@ -29,7 +29,7 @@ public sealed class NubeSimulada : IAsyncDisposable
     public const string Web = "https://jalsator.com";
     private static readonly string[] Pasos = ["transcribir", "atribuir", "acta", "preguntas", "cerrar"];
     private static readonly string[] Productos = ["pro-mes", "pro-anual", "horas-5", "horas-10", "horas-25"];
-    private const int Pagina = 120;
+    private const int Pagina = 40;
 
     private readonly WebApplication _app;
     private readonly Lock _cerrojo = new();
