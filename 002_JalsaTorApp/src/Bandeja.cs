@@ -7,7 +7,7 @@ namespace JalsaTor.App;
 /// Icono en la bandeja y el menú nativo de Win32. WinUI 3 no expone la
 /// bandeja, así que se habla con `Shell_NotifyIcon` directamente y se
 /// crea un popup menu con `TrackPopupMenuEx`.
-/// Los mensajes los recibe una ventana propia de solo mensajes; el icono
+/// Los mensajes los recibe una ventana propia, oculta; el icono
 /// se añade ahí y los eventos de la bandeja pasan por ese proc.
 /// </summary>
 internal sealed class Bandeja: IDisposable {
@@ -43,10 +43,11 @@ internal sealed class Bandeja: IDisposable {
 			lpszClassName = "JalsaTor.Bandeja",
 		};
 		RegisterClassEx(ref w);
-		// Ventana de solo mensajes (`HWND_MESSAGE`) para el proc;
-		// recibe `WM_TASKBARCREATED` cuando `explorer.exe` rearranca.
+		// Ventana oculta de nivel superior para el proc: una de solo
+		// mensajes (`HWND_MESSAGE`) no recibe el `WM_TASKBARCREATED`
+		// que se difunde cuando `explorer.exe` rearranca.
 		_ventana = CreateWindowEx(0, w.lpszClassName, "", 0, 0, 0, 0, 0,
-			new nint(-3), nint.Zero, w.hInstance, nint.Zero);
+			nint.Zero, nint.Zero, w.hInstance, nint.Zero);
 		// Explorer broadcasts this registered message after it starts, and that is when the icon
 		// is added again.
 		_barraCreada = RegisterWindowMessage("TaskbarCreated");

@@ -95,7 +95,7 @@ internal static class HojaTranscripcion
                 // The copy button appears only once the lines are shown.
                 dialogo.SecondaryButtonText = T.CopiarTexto;
             }
-            catch (ErrorNube fallo) when (fallo.Tipo == TipoError.ReunionExpirada)
+            catch (ErrorNube fallo) when (fallo.Tipo == TipoError.Caducada)
             {
                 Poner(contenido, Mensaje(T.TranscripcionCaducada));
             }

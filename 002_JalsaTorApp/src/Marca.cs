@@ -113,7 +113,7 @@ internal static class Marca
     }
 
     public static TextBlock Etiqueta(string texto, string estilo = "BodyTextBlockStyle",
-        bool secundario = false)
+        bool atenuado = false)
     {
         var etiqueta = new TextBlock
         {
@@ -121,7 +121,7 @@ internal static class Marca
             TextWrapping = TextWrapping.Wrap,
             Style = (Style)Application.Current.Resources[estilo],
         };
-        if (secundario)
+        if (atenuado)
         {
             etiqueta.Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"];
         }

@@ -341,12 +341,12 @@ internal sealed class Modelo
             id,
             _carpeta,
             new CodificadorAac(),
-            new FuenteWasapi(requerida: false), // sin micrófono se graba igual
+            new FuenteWasapi(bucle: false), // sin micrófono se graba igual
             new FuenteSalidas());
 
         // Cada trozo que sale se sube sin esperar a terminar.
         g.TrozoListo += t => _seguimiento.SubirYa(t);
-        g.Nivel += (p, x) => { if (p == Pista.Microfono) NivelMic = x; else NivelSistema = x; };
+        g.Nivel += (p, x) => { if (p == Pista.Mic) NivelMic = x; else NivelSistema = x; };
         g.OtrosCallados += callados => Poner(() => OtrosCallados = callados);
         g.EscrituraFallando += fallando =>
         {
@@ -587,11 +587,12 @@ internal sealed class Modelo
         }
         catch (ErrorNube e)
         {
-            // A cloud error while closing drops the current meeting and returns to the Fuera state
-            // with the message.
-            Poner(() => { Reunion = null; Mensaje = T.Error(e); Estado = Estado.Fuera; });
+            // A cloud error while closing keeps the meeting, so Reintentar can close it again, and
+            // shows the error with the message.
+            Poner(() => { Mensaje = T.Error(e); Estado = Estado.Error; });
             return;
         }
+        Historial.Apuntar(acta);
         // Sending by mail is started and not awaited. EnFondo still counts it in
         // TrabajandoEnFondo, so closing the window can wait for it.
         _ = EnviarAutomatico(id, avisar: true);

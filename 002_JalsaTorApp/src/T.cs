@@ -142,12 +142,12 @@ internal static class T
         _ => E($"{n} IAs ya ven tus reuniones", $"{n} AIs can see your meetings"),
     };
     /// <summary>
-    /// Any EstadoIa other than EnUso and Conectada is shown as not connected.
+    /// Any EstadoIa other than YaVeReuniones and ConectadaSinUso is shown as not connected.
     /// </summary>
     public static string EstadoDeIa(EstadoIa e) => e switch
     {
-        EstadoIa.EnUso => E("Ya ve tus reuniones", "Sees your meetings"),
-        EstadoIa.Conectada => E("Conectada, falta que la use", "Connected, not used yet"),
+        EstadoIa.YaVeReuniones => E("Ya ve tus reuniones", "Sees your meetings"),
+        EstadoIa.ConectadaSinUso => E("Conectada, falta que la use", "Connected, not used yet"),
         _ => E("Sin conectar", "Not connected"),
     };
     public static string ConectarBoton => E("Conectar", "Connect");
@@ -180,10 +180,10 @@ internal static class T
     /// </summary>
     public static string Paso(PasoProcesado p) => p switch
     {
-        PasoProcesado.Transcribiendo => E("Transcribiendo", "Transcribing"),
-        PasoProcesado.Diarizando => E("Viendo quién habla", "Working out who speaks"),
-        PasoProcesado.Resumiendo => E("Escribiendo el acta", "Writing the minutes"),
-        PasoProcesado.Pendientes => E("Repasando lo pendiente", "Checking open questions"),
+        PasoProcesado.Transcribir => E("Transcribiendo", "Transcribing"),
+        PasoProcesado.Atribuir => E("Viendo quién habla", "Working out who speaks"),
+        PasoProcesado.Acta => E("Escribiendo el acta", "Writing the minutes"),
+        PasoProcesado.Preguntas => E("Repasando lo pendiente", "Checking open questions"),
         _ => E("Terminando", "Finishing"),
     };
 
@@ -223,7 +223,7 @@ internal static class T
     {
         FormatoExportar.Pdf => "PDF",
         FormatoExportar.Docx => "Word",
-        FormatoExportar.Markdown => "Markdown",
+        FormatoExportar.Md => "Markdown",
         _ => E("Texto", "Text"),
     };
     /// <summary>
@@ -234,7 +234,7 @@ internal static class T
     {
         FormatoExportar.Pdf => E("Documento PDF", "PDF document"),
         FormatoExportar.Docx => E("Documento de Word", "Word document"),
-        FormatoExportar.Markdown => "Markdown",
+        FormatoExportar.Md => "Markdown",
         _ => E("Texto", "Text"),
     };
     public static string PreparandoFichero => E("Preparando el fichero", "Preparing the file");
@@ -244,15 +244,15 @@ internal static class T
     /// </summary>
     public static string ErrorExportar(ErrorNube e) => e.Tipo switch
     {
-        TipoError.TranscripcionCaducada => TranscripcionCaducada,
-        TipoError.ElCorreoPesa => E("Este PDF sería demasiado grande. Descárgalo en Word o en texto.",
+        TipoError.Caducada => TranscripcionCaducada,
+        TipoError.DemasiadoGrande => E("Este PDF sería demasiado grande. Descárgalo en Word o en texto.",
                                     "This PDF would be too large. Download it as Word or text."),
-        TipoError.DemasiadasDescargas => E("Has descargado muchos ficheros en poco tiempo. Prueba dentro de un rato.",
+        TipoError.Tope => E("Has descargado muchos ficheros en poco tiempo. Prueba dentro de un rato.",
                                            "You have downloaded many files in a short time. Try again in a while."),
         TipoError.SinRed => E("Sin conexión. Vuelve a probar cuando haya red.", "No connection. Try again when the network is back."),
-        TipoError.MinutaSinListo => E("El acta aún no está lista.", "The minutes are not ready yet."),
-        TipoError.ReunionSinRuta => E("Esta reunión ya no existe.", "This meeting no longer exists."),
-        TipoError.SesionCaducada or TipoError.NoHaEntrado => E("Tu sesión ha caducado. Entra otra vez.", "Your session expired. Sign in again."),
+        TipoError.NoLista => E("El acta aún no está lista.", "The minutes are not ready yet."),
+        TipoError.NoExiste => E("Esta reunión ya no existe.", "This meeting no longer exists."),
+        TipoError.Licencia or TipoError.SinEntrar => E("Tu sesión ha caducado. Entra otra vez.", "Your session expired. Sign in again."),
         _ => E("No se ha podido preparar el fichero. Prueba otra vez.", "Could not prepare the file. Try again."),
     };
     public static string DescargarAudio => E("Audio (.m4a)", "Audio (.m4a)");
@@ -271,12 +271,12 @@ internal static class T
     public static string Cambiar => E("Cambiar", "Change");
     public static string CuantoAudio => E("Cuánto se guarda el audio", "How long the audio is kept");
     /// <summary>
-    /// Only Dia1 and Dias7 are matched. Any other PlazoAudio value is shown as 30 days.
+    /// Only UnDia and Siete are matched. Any other PlazoAudio value is shown as 30 days.
     /// </summary>
     public static string Plazo(JalsaTor.Nucleo.PlazoAudio p) => (p) switch
     {
-        JalsaTor.Nucleo.PlazoAudio.Dia1 => E("24 horas", "24 hours"),
-        JalsaTor.Nucleo.PlazoAudio.Dias7 => E("7 días", "7 days"),
+        JalsaTor.Nucleo.PlazoAudio.UnDia => E("24 horas", "24 hours"),
+        JalsaTor.Nucleo.PlazoAudio.Siete => E("7 días", "7 days"),
         _ => E("30 días", "30 days"),
     };
     public static string NoCambioAudio => E("No se ha podido cambiar cuánto se guarda el audio. Mira la conexión y vuelve a probar.",
@@ -337,18 +337,17 @@ internal static class T
         TipoError.SinRed when e.Codigo == "sin_respuesta" => Dudoso,
         TipoError.SinRed when e.Status == 502 || e.Status == 504 => Dudoso,
         TipoError.SinRed => E("Sin conexión. No se ha enviado. Vuelve a intentarlo cuando haya red.", "No connection. Nothing was sent. Try again when the network is back."),
-        TipoError.NoLoSe => Dudoso,
-        TipoError.FalloDelCorreo => E("El servicio de correo ha fallado. Pulsa Enviar para volver a intentarlo.", "The email service failed. Press Send to try again."),
-        TipoError.DemasiadasDescargas => E("Has llegado al tope de envíos (10 por hora y 60 destinatarios al día). Prueba más tarde.", "You have reached the sending limit (10 per hour and 60 recipients per day). Try later."),
-        TipoError.MinutaSinListo => E("El acta aún no está lista.", "The minutes are not ready yet."),
-        TipoError.ReunionSinRuta => E("Esta reunión ya no existe.", "This meeting no longer exists."),
-        TipoError.SesionCaducada or TipoError.NoHaEntrado => E("Tu sesión ha caducado. Entra otra vez.", "Your session expired. Sign in again."),
-        TipoError.DominioInscrito when e.Codigo == "correo_desechable" => E("Alguna dirección es de correo temporal y no se admite.", "One of the addresses is a disposable email and is not accepted."),
-        TipoError.DominioInscrito when e.Codigo == "adjuntos" => E("Algún adjunto no se ha aceptado. Revisa los ficheros marcados.", "One attachment was not accepted. Check the files you ticked."),
-        TipoError.DominioInscrito when e.Codigo == "nota" => E("La nota no se ha aceptado. Acórtala o cámbiala.", "The note was not accepted. Shorten or change it."),
-        TipoError.DominioInscrito => E("Revisa las direcciones: alguna no vale.", "Check the addresses: one is not valid."),
-        TipoError.ElCorreoPesa => E("Los adjuntos pesan demasiado. Manda la transcripción en Word y no en PDF.", "The attachments are too large. Send the transcript as Word instead of PDF."),
-        TipoError.TranscripcionCaducada => E("La transcripción de esta reunión ya no está. Quítala de los adjuntos.", "The transcript for this meeting is no longer there. Remove it from the attachments."),
+        TipoError.NoEnviado => E("El servicio de correo ha fallado. Pulsa Enviar para volver a intentarlo.", "The email service failed. Press Send to try again."),
+        TipoError.Tope => E("Has llegado al tope de envíos (10 por hora y 60 destinatarios al día). Prueba más tarde.", "You have reached the sending limit (10 per hour and 60 recipients per day). Try later."),
+        TipoError.NoLista => E("El acta aún no está lista.", "The minutes are not ready yet."),
+        TipoError.NoExiste => E("Esta reunión ya no existe.", "This meeting no longer exists."),
+        TipoError.Licencia or TipoError.SinEntrar => E("Tu sesión ha caducado. Entra otra vez.", "Your session expired. Sign in again."),
+        TipoError.Rechazado when e.Codigo == "correo_desechable" => E("Alguna dirección es de correo temporal y no se admite.", "One of the addresses is a disposable email and is not accepted."),
+        TipoError.Rechazado when e.Codigo == "adjuntos" => E("Algún adjunto no se ha aceptado. Revisa los ficheros marcados.", "One attachment was not accepted. Check the files you ticked."),
+        TipoError.Rechazado when e.Codigo == "nota" => E("La nota no se ha aceptado. Acórtala o cámbiala.", "The note was not accepted. Shorten or change it."),
+        TipoError.Rechazado => E("Revisa las direcciones: alguna no vale.", "Check the addresses: one is not valid."),
+        TipoError.DemasiadoGrande => E("Los adjuntos pesan demasiado. Manda la transcripción en Word y no en PDF.", "The attachments are too large. Send the transcript as Word instead of PDF."),
+        TipoError.Caducada => E("La transcripción de esta reunión ya no está. Quítala de los adjuntos.", "The transcript for this meeting is no longer there. Remove it from the attachments."),
         _ => E("El correo no está disponible ahora mismo. Prueba más tarde.", "Email is not available right now. Try again later."),
     };
     /// <summary>
@@ -409,18 +408,18 @@ internal static class T
     public static string Error(ErrorNube e) => e.Tipo switch
     {
         TipoError.SinRed => E("Sin conexión. El audio está a salvo en este PC y se sube solo cuando vuelva la red.", "No connection. The audio is safe on this PC and uploads when the network is back."),
-        TipoError.MasDeLaCuenta or TipoError.DemasiadasDescargas => SinHoras,
-        TipoError.SesionCaducada or TipoError.NoHaEntrado => E("Tu sesión ha caducado. Entra otra vez: el audio está a salvo en este PC y se sube al entrar.",
+        TipoError.SinPlan or TipoError.Tope => SinHoras,
+        TipoError.Licencia or TipoError.SinEntrar => E("Tu sesión ha caducado. Entra otra vez: el audio está a salvo en este PC y se sube al entrar.",
                                                                "Your session expired. Sign in again: the audio is safe on this PC and uploads when you do."),
-        TipoError.IdentificadorExpirado => E("No se terminó de entrar en el navegador. Prueba otra vez.",
+        TipoError.Cancelado => E("No se terminó de entrar en el navegador. Prueba otra vez.",
                                              "Sign-in was not finished in the browser. Try again."),
-        TipoError.NoHayCuenta => E("No se ha podido entrar con esa cuenta. Prueba otra vez o entra con tu correo.",
+        TipoError.Token => E("No se ha podido entrar con esa cuenta. Prueba otra vez o entra con tu correo.",
                                    "That account could not sign in. Try again or use your email."),
-        TipoError.CuentaExistente => E("Ese correo ya está unido a otra cuenta de Google o Microsoft. Entra con tu correo.",
+        TipoError.CuentaUnida => E("Ese correo ya está unido a otra cuenta de Google o Microsoft. Entra con tu correo.",
                                        "That email is already linked to another Google or Microsoft account. Sign in with your email."),
-        TipoError.CodigoErroneo => E("Ese código no vale. Mira el último correo.", "That code is not valid. Check the latest email."),
-        TipoError.NecesitaActualizar => E("Hay una versión nueva. Se instala sola en un momento.", "A new version is ready. It installs in a moment."),
-        TipoError.DominioInscrito when e.Codigo == "pista_muda" => E("No se oyó nada en una de las pistas. Revisa el micro y el sonido del PC.",
+        TipoError.CodigoMal => E("Ese código no vale. Mira el último correo.", "That code is not valid. Check the latest email."),
+        TipoError.Actualizar => E("Hay una versión nueva. Se instala sola en un momento.", "A new version is ready. It installs in a moment."),
+        TipoError.Rechazado when e.Codigo == "pista_muda" => E("No se oyó nada en una de las pistas. Revisa el micro y el sonido del PC.",
                                                                      "One track was silent. Check the mic and the PC sound."),
         _ => E("Algo ha fallado en el servidor. El audio está a salvo en este PC.", "Something failed on the server. The audio is safe on this PC."),
     };

@@ -35,8 +35,8 @@ internal sealed class VentanaActa : VentanaMarca
   };
   private readonly StackPanel _cuerpo = new() { Spacing = 12 };
   private readonly Border _preguntaTarjeta;
-  private readonly TextBlock _preguntaCuenta = Marca.Etiqueta("", "CaptionTextBlockStyle", menor: true);
-  private readonly TextBlock _preguntaTexto = Marca.Etiqueta("", "BodyTextBlockStyle", menor: false);
+  private readonly TextBlock _preguntaCuenta = Marca.Etiqueta("", "CaptionTextBlockStyle", atenuado: true);
+  private readonly TextBlock _preguntaTexto = Marca.Etiqueta("", "BodyTextBlockStyle", atenuado: false);
   private readonly TextBox _respuesta = new()
   {
     PlaceholderText = T.RespondeOSalta,
@@ -49,11 +49,11 @@ internal sealed class VentanaActa : VentanaMarca
   private readonly SemaphoreSlim _guardando = new(1, 1);
   private ActaLista? _acta;
   private PreguntasActa? _preguntas;
-  private readonly TextBlock _mensaje = Marca.Etiqueta("", "CaptionTextBlockStyle", menor: true);
+  private readonly TextBlock _mensaje = Marca.Etiqueta("", "CaptionTextBlockStyle", atenuado: true);
   private readonly ScrollViewer _desplazable;
   private readonly Modelo _modelo;
   private readonly StackPanel _audio = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
-  private readonly TextBlock _audioTexto = Marca.Etiqueta("", "CaptionTextBlockStyle", menor: true);
+  private readonly TextBlock _audioTexto = Marca.Etiqueta("", "CaptionTextBlockStyle", atenuado: true);
   /// <summary>
   /// The empty action is intentional: the button opens its flyout, set in the constructor.
   /// </summary>
@@ -95,7 +95,7 @@ internal sealed class VentanaActa : VentanaMarca
     // El contador se alinea al centro de la misma primera fila.
     _preguntaCuenta.VerticalAlignment = VerticalAlignment.Center;
     var cabecera = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-    cabecera.Children.Add(Marca.Etiqueta(T.PreguntaParaAfinar, "BodyStrongTextBlockStyle", menor: false));
+    cabecera.Children.Add(Marca.Etiqueta(T.PreguntaParaAfinar, "BodyStrongTextBlockStyle", atenuado: false));
     cabecera.Children.Add(_preguntaCuenta); // va al lado del título
     var botones = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
     foreach (UIElement elemento in new UIElement[] { _responder, _saltar, _respondiendo })
@@ -184,11 +184,11 @@ internal sealed class VentanaActa : VentanaMarca
   {
     var h = _cuerpo.Children;
     h.Clear();
-    var titulo = Marca.Etiqueta(a.Titulo, "TitleTextBlockStyle", menor: false);
+    var titulo = Marca.Etiqueta(a.Titulo, "TitleTextBlockStyle", atenuado: false);
     titulo.IsTextSelectionEnabled = true;
     h.Add(titulo);
     // "f" is the local long date with short time, in the user's culture.
-    var bajo = Marca.Etiqueta(a.Fecha.ToLocalTime().ToString("f"), "CaptionTextBlockStyle", menor: true);
+    var bajo = Marca.Etiqueta(a.Fecha.ToLocalTime().ToString("f"), "CaptionTextBlockStyle", atenuado: true);
     bajo.Margin = new Thickness(0, -4, 0, 8);
     h.Add(bajo);
     if (a.Resumen.Length > 0) h.Add(Marca.Seccion(T.Resumen, new[] { a.Resumen }));
@@ -199,7 +199,7 @@ internal sealed class VentanaActa : VentanaMarca
   private Border Acciones(ActaLista a)
   {
     var caja = new StackPanel { Spacing = 2 };
-    caja.Children.Add(Marca.Etiqueta(T.Acciones, "BodyStrongTextBlockStyle", menor: false));
+    caja.Children.Add(Marca.Etiqueta(T.Acciones, "BodyStrongTextBlockStyle", atenuado: false));
     for (int i = 0; i < a.Acciones.Count; i++)
     {
       // The loop variable is copied so that each box's click keeps its own position.
@@ -207,7 +207,7 @@ internal sealed class VentanaActa : VentanaMarca
       AccionActa accion = a.Acciones[i];
       var texto = Marca.Etiqueta(
         accion.Responsable is { Length: > 0 } r ? $"{accion.Texto} · {r}" : accion.Texto,
-        "BodyTextBlockStyle", menor: false);
+        "BodyTextBlockStyle", atenuado: false);
       Tachar(texto, accion.Hecha);
       var casilla = new CheckBox { Content = texto, IsChecked = accion.Hecha, MinHeight = 44 };
       // The accessible name uses the full visible text, including the responsible person.
@@ -372,7 +372,7 @@ internal sealed class VentanaActa : VentanaMarca
   private MenuFlyout MenuPlazo()
   {
     var menu = new MenuFlyout();
-    foreach (PlazoAudio plazo in new[] { PlazoAudio.UnDia, PlazoAudio.UnaSemana, PlazoAudio.UnMes })
+    foreach (PlazoAudio plazo in new[] { PlazoAudio.UnDia, PlazoAudio.Siete, PlazoAudio.Treinta })
     {
       var elemento = new MenuFlyoutItem { Text = T.Plazo(plazo) };
       elemento.Click += (_, _) => _ = Conservar(plazo);
@@ -420,7 +420,7 @@ internal sealed class VentanaActa : VentanaMarca
     Func<string, string> luego = que == QueExportar.Acta ? T.Guardada : T.TranscripcionGuardada;
     // The Markdown acta is already in memory, so it skips the busy state and goes straight to the
     // save dialog.
-    if (que == QueExportar.Acta && formato == FormatoExportar.Markdown)
+    if (que == QueExportar.Acta && formato == FormatoExportar.Md)
     { await Guardar(acta.NombreArchivo("md"), T.TipoFichero(formato), ".md",
         System.Text.Encoding.UTF8.GetBytes(acta.Markdown), luego); return; }
     Ocupar(true);
@@ -428,7 +428,7 @@ internal sealed class VentanaActa : VentanaMarca
     {
       byte[] datos;
       string nombre;
-      if (que == QueExportar.Transcripcion && formato == FormatoExportar.Texto)
+      if (que == QueExportar.Transcripcion && formato == FormatoExportar.Txt)
       {
         string? transcripcion = await _modelo.Nube.Transcripcion(Guid.Parse(acta.Id));
         // A transcript that isn't there yet is announced, not saved. The finally block still frees
@@ -498,7 +498,7 @@ internal sealed class VentanaActa : VentanaMarca
       // full path.
       Decir(T.AudioGuardado(Path.GetFileName(Path.GetDirectoryName(destino)) ?? destino));
     }
-    catch (ErrorNube e) when (e.Tipo == TipoError.HttpClient)
+    catch (ErrorNube e) when (e.Tipo == TipoError.Estado)
     {
       Decir(T.AudioBorrado);
       // The audio state is read again, so the row shows it as deleted and hides Change.

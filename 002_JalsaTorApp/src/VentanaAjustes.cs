@@ -165,7 +165,7 @@ internal sealed class VentanaAjustes : VentanaMarca
 
     private void PintarPlan()
     {
-        using var _ = MantenerFoco(_plan);
+        using var foco = MantenerFoco(_plan);
         var c = _plan.Children;
         c.Clear();
         if (_modelo.CorreoCuenta is null) return;       // sin cuenta no hay plan de nadie
@@ -271,7 +271,7 @@ internal sealed class VentanaAjustes : VentanaMarca
 
     private void PintarIas()
     {
-        using var _ = MantenerFoco(_ias);
+        using var foco = MantenerFoco(_ias);
         var c = _ias.Children;
         c.Clear();
         if (_modelo.CorreoCuenta is null) return;      // la caja es de la cuenta
@@ -294,14 +294,14 @@ internal sealed class VentanaAjustes : VentanaMarca
             fila.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             var textos = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             textos.Children.Add(Marca.Etiqueta(T.Conectar(ia), "BodyTextBlockStyle"));
-            var estadoTxt = Marca.Etiqueta(T.EstadoDeIa(estado), "CaptionTextBlockStyle", atenuado: estado != EstadoIa.Conectada);
-            if (estado == EstadoIa.Conectada) estadoTxt.Foreground = new SolidColorBrush(Marca.VerdeHondo);
+            var estadoTxt = Marca.Etiqueta(T.EstadoDeIa(estado), "CaptionTextBlockStyle", atenuado: estado != EstadoIa.YaVeReuniones);
+            if (estado == EstadoIa.YaVeReuniones) estadoTxt.Foreground = new SolidColorBrush(Marca.VerdeHondo);
             textos.Children.Add(estadoTxt);
             fila.Children.Add(textos);
 
-            // Every state other than NoConectada offers unlinking, so a connection in any
+            // Every state other than SinConectar offers unlinking, so a connection in any
             // intermediate state can still be removed.
-            var boton = estado == EstadoIa.NoConectada
+            var boton = estado == EstadoIa.SinConectar
                 ? Marca.Secundario(T.ConectarBoton, () => _modelo.Conectar(ia))
                 : Marca.Secundario(T.Desconectar, () => _ = Desconectar(ia));
             boton.HorizontalAlignment = HorizontalAlignment.Right;

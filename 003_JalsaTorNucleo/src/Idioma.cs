@@ -9,7 +9,7 @@ namespace JalsaTor.Nucleo;
 public static class Idioma
 {
     /// <summary>Fija el idioma ("es" o "en"); con otro, vuelve a mirar la cultura del puesto</summary>
-    public static void Fijar(string codigo) => _fijado = codigo is "es" or "en" ? codigo : null;
+    public static void Fijar(string? codigo) => _fijado = codigo is "es" or "en" ? codigo : null;
 
     /// <summary>Lo fijado; null si aún no se ha elegido y mira el puesto de trabajo</summary>
     public static string? Fijado => _fijado;
