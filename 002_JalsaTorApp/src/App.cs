@@ -36,7 +36,7 @@ internal sealed class App(bool alIniciar, string[] args) : Application
         _modelo = new Modelo(_ui, notificaciones.Mostrar);
         // El instalador de Velopack es Update.exe: mientras corre, la versión nueva espera.
         _puerta = new PuertaActualizacion(new FuenteVelopack(), () => Process.GetProcessesByName("Update").Length > 0);
-        _panel = new VentanaPanel(_modelo, _puerta, AbrirActa, AbrirAjustes);
+        _panel = new VentanaPanel(_modelo, _puerta, AbrirActa, AbrirReunion, AbrirAjustes);
         notificaciones.Iniciar();
 
         _bandeja = new Bandeja("JalsaTor.ico", Menu, _panel.Traer);
@@ -91,7 +91,7 @@ internal sealed class App(bool alIniciar, string[] args) : Application
         _bandeja.Cambiar(_grabando ? "Grabando.ico" : "JalsaTor.ico", _grabando ? $"JalsaTor · {T.Grabando}" : "JalsaTor");
     }
 
-    /// <summary>Al pulsar un aviso: la ventana y, si lleva una reunión, su acta.</summary>
+    /// <summary>Al pulsar un aviso o una reciente: la ventana y, si lleva una reunión, su acta.</summary>
     private async Task AbrirReunion(Guid? id)
     {
         _panel.Traer();

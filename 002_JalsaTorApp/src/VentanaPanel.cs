@@ -18,6 +18,7 @@ internal sealed class VentanaPanel : VentanaMarca
     private readonly Modelo _modelo;
     private readonly PuertaActualizacion _puerta;
     private readonly Action<ActaLista> _abrirActa;
+    private readonly Func<Guid?, Task> _abrirReunion;
     private readonly Action _abrirAjustes;
     private readonly StackPanel _cuerpo = new() { Spacing = 12, Padding = new(32, 24, 32, 24) };
     private readonly List<Button> _botones = [];
@@ -27,12 +28,14 @@ internal sealed class VentanaPanel : VentanaMarca
     private ProgressBar? _micro, _sistema;
     private bool _enNavegador;
 
-    public VentanaPanel(Modelo modelo, PuertaActualizacion puerta, Action<ActaLista> abrirActa, Action abrirAjustes)
+    public VentanaPanel(Modelo modelo, PuertaActualizacion puerta, Action<ActaLista> abrirActa,
+        Func<Guid?, Task> abrirReunion, Action abrirAjustes)
         : base(440, 640, 360, 480)
     {
         _modelo = modelo;
         _puerta = puerta;
         _abrirActa = abrirActa;
+        _abrirReunion = abrirReunion;
         _abrirAjustes = abrirAjustes;
         Title = "JalsaTor";
         Montar(new ScrollViewer { Content = _cuerpo });
@@ -160,7 +163,7 @@ internal sealed class VentanaPanel : VentanaMarca
         if (recientes.Count == 0) return;
         _cuerpo.Children.Add(Marca.Etiqueta(T.Recientes, "BodyStrongTextBlockStyle"));
         foreach (var r in recientes)
-            Boton(Marca.Secundario($"{T.Titulo(r.Titulo)} · {r.Fecha.ToLocalTime():g}", () => _ = AbrirReciente(r.Id)));
+            Boton(Marca.Secundario($"{T.Titulo(r.Titulo)} · {r.Fecha.ToLocalTime():g}", () => _ = _abrirReunion(r.Id)));
     }
 
     private void PintarGrabando()
@@ -191,16 +194,6 @@ internal sealed class VentanaPanel : VentanaMarca
         if (_modelo.AvisoCorreo is not { } aviso) return;
         var texto = Texto(aviso);
         if (_modelo.AvisoCorreoEsError) texto.Foreground = new SolidColorBrush(Marca.RojoHondo);
-    }
-
-    private async Task AbrirReciente(Guid id)
-    {
-        try { _abrirActa(await _modelo.Nube.Acta(id)); }
-        catch (ErrorNube e)
-        {
-            Registro.Escribir($"abrir reunión {id}: {e.Tipo} {e.Codigo}");
-            _modelo.Avisar(T.NoAbrirReunion, true);
-        }
     }
 
     /// <summary>Una grabación hecha en otro sitio, de los formatos que se leen.</summary>

@@ -20,6 +20,8 @@ public sealed class CuentaPruebas : ConNube
         Assert.NotNull(Almacen.Leer());
         Assert.Equal(Ana, Cuenta.Usuario!.Correo);
         Assert.Equal(("gratis", 0, null), (Cuenta.Derecho!.Plan, Cuenta.Derecho.SegundosQuedan, Cuenta.Derecho.Prueba));
+        // Sin pagar no hay horas, y sin horas no hay reunión.
+        Assert.Equal(TipoError.SinPlan, (await Assert.ThrowsAsync<ErrorNube>(() => Nube.CrearReunion(Guid.NewGuid(), DateTimeOffset.UtcNow))).Tipo);
 
         // La misma cuenta, el mismo id.
         var id = Cuenta.Usuario.Id;

@@ -48,6 +48,20 @@ public sealed class ReglasPruebas : ConNube
     }
 
     [Fact]
+    public async Task LaHoraDeLaReunionNoDependeDelIdiomaDeWindows()
+    {
+        var antes = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new("th-TH");   // otro calendario, otro año
+        try
+        {
+            var id = await ReunionConTrozos(10);
+            await Seguimiento.Cerrar(id);
+            Assert.InRange((await Seguimiento.EsperarActa(id)).Fecha, DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow);
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = antes; }
+    }
+
+    [Fact]
     public void SiLosDemasSeCallanSeAvisaYSeVuelveAMontarSuPista()
     {
         var vigia = new VigiaOtrosCallados();
