@@ -16,10 +16,10 @@ public sealed partial class CarpetaTrozos
     private const string Dueno = "cuenta";
 
     /// <summary>Cuánto puede llevar callada una reunión cortada para seguir grabándola.</summary>
-    public static readonly TimeSpan Reanudable = TimeSpan.FromMinutes(15);
+    private static readonly TimeSpan Reanudable = TimeSpan.FromMinutes(15);
 
     /// <summary>Cuánto se deja una carpeta sin audio antes de barrerla.</summary>
-    public static readonly TimeSpan Gracia = TimeSpan.FromHours(1);
+    private static readonly TimeSpan Gracia = TimeSpan.FromHours(1);
 
     private readonly string _raiz;
 
@@ -46,7 +46,8 @@ public sealed partial class CarpetaTrozos
         => Trozos(reunion, leerSegundos: false).Where(t => t.Pista == pista).Select(t => t.Indice + 1).DefaultIfEmpty(0).Max();
 
     /// <summary>Lo que dura la reunión en disco: la más larga de sus dos pistas, que van a la vez.</summary>
-    public double Segundos(Guid reunion) => Math.Max(Segundos(reunion, Pista.Mic), Segundos(reunion, Pista.Sistema));
+    public double Segundos(Guid reunion)
+        => Trozos(reunion).GroupBy(t => t.Pista).Select(p => p.Sum(t => t.Segundos)).DefaultIfEmpty(0).Max();
 
     public double Segundos(Guid reunion, Pista pista) => Trozos(reunion).Where(t => t.Pista == pista).Sum(t => t.Segundos);
 

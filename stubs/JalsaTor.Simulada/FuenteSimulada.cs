@@ -1,6 +1,6 @@
 // STAND-IN: un aparato de captura (el micrófono o las salidas de WASAPI, en 001), que aquí no
 // hay. Entre Empezar y Parar da bloques de 10 ms desde su propio hilo, como un aparato: primero
-// el audio que se le da (un tono que hace o un archivo) y luego silencio. Como un aparato, no
+// el audio que se le da (un tono que hace) y luego silencio. Como un aparato, no
 // guarda más de 200 ms: si quien lo escucha se atasca más, lo de entre medias se pierde. Con ritmo > 1 da el
 // audio más deprisa, para que una prueba no tenga que esperar un minuto por trozo.
 using System.Diagnostics;
@@ -15,9 +15,6 @@ public sealed class FuenteSimulada(float[] intercalado, int canales, int frecuen
 
     public event BloqueAudio? Bloque;
 
-    /// <summary>Las veces que se ha pedido volver a montarla, y por qué.</summary>
-    public List<string> Remontes { get; } = [];
-
     /// <summary>Un tono de <paramref name="hz"/> que dura <paramref name="segundos"/>, igual en cada canal.</summary>
     public static FuenteSimulada Tono(double hz, double amplitud, double segundos, int frecuencia = 48_000, int canales = 2, double ritmo = 1)
     {
@@ -25,15 +22,6 @@ public sealed class FuenteSimulada(float[] intercalado, int canales, int frecuen
         for (var i = 0; i < muestras.Length; i++)
             muestras[i] = (float)(amplitud * Math.Sin(2 * Math.PI * hz * (i / canales) / frecuencia));
         return new FuenteSimulada(muestras, canales, frecuencia, ritmo);
-    }
-
-    /// <summary>Lo que trae un archivo, en su formato.</summary>
-    public static FuenteSimulada DeArchivo(string ruta, ILectorArchivo lector, double ritmo = 1)
-    {
-        var muestras = new List<float>();
-        int canales = 1, frecuencia = 48_000;
-        lector.Leer(ruta, (b, c, f) => { muestras.AddRange(b.ToArray()); (canales, frecuencia) = (c, f); }, CancellationToken.None);
-        return new FuenteSimulada([.. muestras], canales, frecuencia, ritmo);
     }
 
     public void Empezar()
@@ -49,8 +37,6 @@ public sealed class FuenteSimulada(float[] intercalado, int canales, int frecuen
         _hilo?.Join();
         _hilo = null;
     }
-
-    public void VolverAMontar(string motivo) => Remontes.Add(motivo);
 
     public void Dispose() => Parar();
 

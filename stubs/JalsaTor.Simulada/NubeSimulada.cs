@@ -81,11 +81,6 @@ public sealed class NubeSimulada : IAsyncDisposable
     /// <summary>El cobro: la cuenta compra horas.</summary>
     public void DarHoras(string correo, int segundos) { lock (_cerrojo) CuentaDe(correo).SegundosExtra += segundos; }
 
-    public void DarPlan(string correo, string plan, int segundosIncluidos)
-    {
-        lock (_cerrojo) { var c = CuentaDe(correo); c.Plan = plan; c.SegundosIncluidos = segundosIncluidos; }
-    }
-
     /// <summary>El usuario termina en el navegador la conexión de una IA.</summary>
     public void Conectar(string correo, string ia) { lock (_cerrojo) CuentaDe(correo).Conexiones[ia] = false; }
 
@@ -112,7 +107,7 @@ public sealed class NubeSimulada : IAsyncDisposable
     }
 
     /// <summary>El id_token que da el inicio de sesión de fuera: sin firma, con el correo dentro.</summary>
-    public static string IdToken(string correo)
+    private static string IdToken(string correo)
         => $"{B64("""{"alg":"none"}""")}.{B64(new JsonObject { ["email"] = correo, ["email_verified"] = true }.ToJsonString())}.";
 
     // --- HTTP ------------------------------------------------------------
@@ -596,8 +591,8 @@ public sealed class NubeSimulada : IAsyncDisposable
         public string Id { get; } = Guid.NewGuid().ToString("N");
         public string Correo { get; } = correo;
         public bool CorreoConocido { get; set; } = true;
-        public string Plan { get; set; } = "gratis";
-        public int SegundosIncluidos { get; set; }
+        public string Plan { get; } = "gratis";
+        public int SegundosIncluidos { get; }
         public int SegundosUsados { get; set; }
         public int SegundosExtra { get; set; }
         /// <summary>Cada IA conectada, y si ya ha visto alguna reunión.</summary>
