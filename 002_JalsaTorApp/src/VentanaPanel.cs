@@ -22,6 +22,9 @@ internal sealed class VentanaPanel : VentanaMarca
     private readonly Action _abrirAjustes;
     private readonly StackPanel _cuerpo = new() { Spacing = 12, Padding = new(32, 24, 32, 24) };
     private readonly List<Button> _botones = [];
+    /// <summary>Lo escrito sigue ahí aunque la pantalla se repinte.</summary>
+    private readonly TextBox _correo = new() { Header = T.Correo, PlaceholderText = T.CorreoEjemplo, InputScope = Teclado(Microsoft.UI.Xaml.Input.InputScopeNameValue.EmailSmtpAddress) };
+    private readonly TextBox _codigo = new() { Header = T.Codigo, InputScope = Teclado(Microsoft.UI.Xaml.Input.InputScopeNameValue.Number) };
     /// <summary>El reloj y los niveles cambian sin avisar: se miran varias veces por segundo.</summary>
     private readonly DispatcherTimer _medir = new() { Interval = TimeSpan.FromMilliseconds(250) };
     private TextBlock? _reloj;
@@ -121,9 +124,8 @@ internal sealed class VentanaPanel : VentanaMarca
         if (_modelo.ConMicrosoft) Boton(Marca.Secundario(T.ConMicrosoft, () => EnNavegador(_modelo.EntrarConMicrosoft)));
         if (_enNavegador) Texto(T.EsperandoGoogle, atenuado: true);
         Texto(T.ConCorreo, atenuado: true);
-        var correo = new TextBox { Header = T.Correo, PlaceholderText = T.CorreoEjemplo, Text = _modelo.Correo, InputScope = Teclado(Microsoft.UI.Xaml.Input.InputScopeNameValue.EmailSmtpAddress) };
-        _cuerpo.Children.Add(correo);
-        Boton(Marca.Principal(T.Continuar, () => _ = _modelo.PedirCodigo(correo.Text)));
+        _cuerpo.Children.Add(_correo);
+        Boton(Marca.Principal(T.Continuar, () => _ = _modelo.PedirCodigo(_correo.Text)));
     }
 
     private void EnNavegador(Func<Task> entrar)
@@ -135,9 +137,8 @@ internal sealed class VentanaPanel : VentanaMarca
     private void PintarCodigo()
     {
         Texto(T.CodigoEnviado(_modelo.Correo));
-        var codigo = new TextBox { Header = T.Codigo, InputScope = Teclado(Microsoft.UI.Xaml.Input.InputScopeNameValue.Number) };
-        _cuerpo.Children.Add(codigo);
-        Boton(Marca.Principal(T.Entrar, () => _ = _modelo.Entrar(codigo.Text)));
+        _cuerpo.Children.Add(_codigo);
+        Boton(Marca.Principal(T.Entrar, () => _ = _modelo.Entrar(_codigo.Text)));
         Boton(Marca.Secundario(T.OtroCorreo, _modelo.OtroCorreo));
     }
 
