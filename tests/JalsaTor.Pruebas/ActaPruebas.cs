@@ -6,15 +6,12 @@ namespace JalsaTor.Pruebas;
 /// <summary>Lo que se hace con el acta de una reunión, como lo llaman VentanaActa, DialogoEnvio y HojaTranscripcion.</summary>
 public sealed class ActaPruebas : ConNube
 {
-    private const string Ana = "ana@empresa.es";
 
     /// <summary>Una reunión grabada como siempre: cada pista por PistaEnDisco, subida trozo a trozo, cerrada y con su acta.</summary>
     private async Task<(Guid, ActaLista)> Reunion(params (Pista Pista, double Segundos, double Hz)[] pistas)
     {
-        await Entrar(Ana);
-        Servidor.DarHoras(Ana, 3600);
         var id = Guid.NewGuid();
-        Carpeta.ApuntarCuenta(id, Cuenta.Usuario!.Id);
+        Carpeta.ApuntarCuenta(id, await DentroConHoras());
         var subidas = new List<Task>();
         foreach (var (pista, segundos, hz) in pistas)
         {

@@ -5,7 +5,6 @@ namespace JalsaTor.Pruebas;
 /// <summary>Lo que la app deja en el núcleo: los ajustes, el envío al terminar y los avisos.</summary>
 public sealed class AppNucleoPruebas : ConNube
 {
-    private const string Ana = "ana@empresa.es";
 
     [Fact]
     public void LosAjustesSeGuardanDeUnaVezParaOtra()
@@ -25,10 +24,8 @@ public sealed class AppNucleoPruebas : ConNube
     [Fact]
     public async Task ElActaVaAlCorreoDeLaCuentaSoloSiSeQuiso()
     {
-        await Entrar(Ana);
-        Servidor.DarHoras(Ana, 3600);
         var id = Guid.NewGuid();
-        Carpeta.ApuntarCuenta(id, Cuenta.Usuario!.Id);
+        Carpeta.ApuntarCuenta(id, await DentroConHoras());
         await Seguimiento.SubirYa(Temporal.Trozo(Carpeta, id, Pista.Mic, 0, 5));
         await Seguimiento.Cerrar(id);
         var acta = await Seguimiento.EsperarActa(id);

@@ -10,6 +10,7 @@ namespace JalsaTor.Pruebas;
 /// </summary>
 public abstract class ConNube : IAsyncLifetime
 {
+    protected const string Ana = "ana@empresa.es";
     protected readonly Temporal Tmp = new();
     protected NubeSimulada Servidor = null!;
     protected HttpClient Http = null!;
@@ -48,6 +49,15 @@ public abstract class ConNube : IAsyncLifetime
     {
         await Cuenta.PedirCodigo(correo);
         await Cuenta.Entrar(correo, CodigoDe(correo));
+    }
+
+    /// <summary>Ana dentro, con una hora pagada por la prueba; da el id de su cuenta.</summary>
+    protected async Task<string> DentroConHoras()
+    {
+        await Entrar(Ana);
+        Servidor.DarHoras(Ana, 3600);
+        await Cuenta.Refrescar();
+        return Cuenta.Usuario!.Id;
     }
 
     protected string CodigoDe(string correo)

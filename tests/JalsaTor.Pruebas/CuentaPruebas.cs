@@ -4,7 +4,6 @@ namespace JalsaTor.Pruebas;
 
 public sealed class CuentaPruebas : ConNube
 {
-    private const string Ana = "ana@empresa.es";
 
     [Fact]
     public async Task EntraConElCodigoDelCorreo()

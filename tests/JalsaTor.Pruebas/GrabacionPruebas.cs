@@ -7,17 +7,8 @@ namespace JalsaTor.Pruebas;
 /// <summary>Grabar, reanudar, importar y lo pendiente, con el audio simulado y la nube simulada.</summary>
 public sealed class GrabacionPruebas : ConNube
 {
-    private const string Ana = "ana@empresa.es";
     private const double Ritmo = 40;
     private readonly List<Task> _subidas = [];
-
-    private async Task<string> Dentro()
-    {
-        await Entrar(Ana);
-        Servidor.DarHoras(Ana, 3600);
-        await Cuenta.Refrescar();
-        return Cuenta.Usuario!.Id;
-    }
 
     /// <summary>Como Modelo: cada trozo que se cierra se sube ya.</summary>
     private Grabacion Grabacion(Guid id, Stopwatch reloj, double segundosMic = 600)
@@ -42,7 +33,7 @@ public sealed class GrabacionPruebas : ConNube
     [Fact]
     public async Task GrabaUnaReunionYLlegaSuActa()
     {
-        var cuenta = await Dentro();
+        var cuenta = await DentroConHoras();
         var id = Guid.NewGuid();
         Carpeta.ApuntarCuenta(id, cuenta);
         var reloj = new Stopwatch();
@@ -78,7 +69,7 @@ public sealed class GrabacionPruebas : ConNube
     [Fact]
     public async Task SigueLaReunionQueSeCortoDondeSeQuedo()
     {
-        var cuenta = await Dentro();
+        var cuenta = await DentroConHoras();
         var id = Guid.NewGuid();
         Carpeta.ApuntarCuenta(id, cuenta);
         Carpeta.Marcar(id, "grabando");
@@ -107,7 +98,7 @@ public sealed class GrabacionPruebas : ConNube
     [Fact]
     public async Task ImportaUnArchivoYDistingueElIlegibleDelQueNoTraeAudio()
     {
-        var cuenta = await Dentro();
+        var cuenta = await DentroConHoras();
         var id = Guid.NewGuid();
         Carpeta.ApuntarCuenta(id, cuenta);
         var avance = new List<double>();
@@ -130,7 +121,7 @@ public sealed class GrabacionPruebas : ConNube
     [Fact]
     public async Task TerminaLoQueQuedoPendiente()
     {
-        var cuenta = await Dentro();
+        var cuenta = await DentroConHoras();
         Guid sinSubir = Guid.NewGuid(), sinActa = Guid.NewGuid(), conActa = Guid.NewGuid(), deOtro = Guid.NewGuid();
         foreach (var id in new[] { sinSubir, sinActa, conActa })
         {

@@ -5,14 +5,11 @@ namespace JalsaTor.Pruebas;
 /// <summary>Las reglas en las que se apoya la grabación.</summary>
 public sealed class ReglasPruebas : ConNube
 {
-    private const string Ana = "ana@empresa.es";
 
     private async Task<Guid> ReunionConTrozos(params double[] segundosMic)
     {
-        await Entrar(Ana);
-        Servidor.DarHoras(Ana, 3600);
         var id = Guid.NewGuid();
-        Carpeta.ApuntarCuenta(id, Cuenta.Usuario!.Id);
+        Carpeta.ApuntarCuenta(id, await DentroConHoras());
         for (var i = 0; i < segundosMic.Length; i++)
             await Seguimiento.SubirYa(Temporal.Trozo(Carpeta, id, Pista.Mic, i, segundosMic[i]));
         return id;
