@@ -3,6 +3,9 @@ namespace JalsaTor.App;
 /// <summary>Lo que enseña la ventana. El primero es el de antes de arrancar.</summary>
 internal enum Estado
 {
+    /// <summary>Hasta que <see cref="Modelo.Arrancar"/> sabe si se ha entrado.</summary>
+    Arrancando,
+
     /// <summary>Sin entrar: la pantalla de entrada.</summary>
     Fuera,
 

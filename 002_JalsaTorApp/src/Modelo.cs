@@ -231,13 +231,15 @@ internal sealed class Modelo
             AbrirUrl(p.Url);
             string direccion;
             // WaitAsync throws TimeoutException after ten minutes. A cancelled source throws
-            // TaskCanceledException. Both become Cancelado.
+            // TaskCanceledException. Both become Cancelado, unless a newer attempt cancelled this
+            // one: then it ends quietly and leaves the newer one's lance in place.
             try { direccion = await vuelta.Task.WaitAsync(TimeSpan.FromMinutes(10)); }
             catch (Exception e) when (e is TimeoutException or TaskCanceledException)
             {
+                if (_vueltaGoogle != vuelta) return;
                 throw new ErrorNube(TipoError.Cancelado);
             }
-            finally { _google = null; }
+            finally { if (_google == p) _google = null; }
 
             var token = await Google.IdToken(p, direccion, _http);
             await _cuenta.EntrarConGoogle(token);
@@ -588,8 +590,15 @@ internal sealed class Modelo
         catch (ErrorNube e)
         {
             // A cloud error while closing keeps the meeting, so Reintentar can close it again, and
-            // shows the error with the message.
-            Poner(() => { Mensaje = T.Error(e); Estado = Estado.Error; });
+            // shows the error with the message. A lost licence stays on the sign-in screen.
+            Poner(() => { Mensaje = T.Error(e); if (e.Tipo != TipoError.Licencia) Estado = Estado.Error; });
+            return;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            // El audio de este PC no se pudo leer: sigue ahí para Reintentar.
+            Registro.Escribir($"cerrar {id}: {e.GetType().Name}");
+            Poner(() => { Mensaje = T.FalloLocal; Estado = Estado.Error; });
             return;
         }
         Historial.Apuntar(acta);
@@ -665,6 +674,7 @@ internal sealed class Modelo
         // The screen leaves the meeting only when its minutes are on show. Other states of the
         // same meeting are left alone.
         if (Reunion == id && Estado == Estado.Acta) Nueva(); // el acta que se está viendo sale con la reunión
+        else Poner(() => { }); // y sale de las recientes
     }
 
     // --- Envíos al servidor ------------------------------------------------
@@ -763,8 +773,12 @@ internal sealed class Modelo
         finally { Poner(() => Ocupado = false); }
     }
 
+    /// <summary>
+    /// Un error que no es del cierre: sin reunión, Reintentar vuelve a arrancar en vez de
+    /// cerrar otra vez la última.
+    /// </summary>
     private void Fallo(string mensaje)
-        => Poner(() => { Mensaje = mensaje; Estado = Estado.Error; });
+        => Poner(() => { Reunion = null; Mensaje = mensaje; Estado = Estado.Error; });
 
     /// <summary>
     /// Aplica un cambio en el hilo de la ventana y avisa con <see cref="Cambio"/>.

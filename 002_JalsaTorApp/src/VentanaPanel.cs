@@ -49,8 +49,12 @@ internal sealed class VentanaPanel : VentanaMarca
         Pintar();
     }
 
-    /// <summary>Se puede empezar a grabar: lista, con horas y sin la puerta tapando.</summary>
-    public bool PuedeGrabar => _modelo.Estado is Estado.Lista or Estado.Acta && !_modelo.SinHoras && !_puerta.Tapa;
+    /// <summary>
+    /// Se puede empezar a grabar: lista (o con una reunión que no se pudo cerrar y que se deja
+    /// para luego), con horas y sin la puerta tapando.
+    /// </summary>
+    public bool PuedeGrabar => (_modelo.Estado is Estado.Lista or Estado.Acta || _modelo.Estado == Estado.Error && _modelo.Reunion is not null)
+        && !_modelo.SinHoras && !_puerta.Tapa;
 
     private void Pintar()
     {
@@ -65,6 +69,7 @@ internal sealed class VentanaPanel : VentanaMarca
         {
             switch (_modelo.Estado)
             {
+                case Estado.Arrancando: Titulo(T.Cargando); break;
                 case Estado.Fuera: PintarFuera(); break;
                 case Estado.Codigo: PintarCodigo(); break;
                 case Estado.Lista: PintarLista(); break;
@@ -93,8 +98,10 @@ internal sealed class VentanaPanel : VentanaMarca
                     AvisoCorreo();
                     break;
                 case Estado.Error:
-                    // Con una reunión a medio cerrar se vuelve a cerrar; si no, se vuelve a arrancar.
+                    // Con una reunión a medio cerrar se vuelve a cerrar, o se deja y se graba otra;
+                    // si no, se vuelve a arrancar.
                     Boton(Marca.Principal(T.Reintentar, () => _ = _modelo.Reunion is null ? _modelo.Arrancar() : _modelo.Reintentar()));
+                    if (_modelo.Reunion is not null) Boton(Marca.Secundario(T.Nueva, _modelo.Nueva));
                     break;
             }
             if (_modelo.Mensaje is { } mensaje) Texto(mensaje).Foreground = new SolidColorBrush(Marca.RojoHondo);
@@ -120,7 +127,12 @@ internal sealed class VentanaPanel : VentanaMarca
     private void PintarFuera()
     {
         Titulo(T.Bienvenida);
-        if (_modelo.ConGoogle) Boton(Marca.Secundario(T.ConGoogle, () => EnNavegador(_modelo.EntrarConGoogle)));
+        if (_modelo.ConGoogle)
+        {
+            var google = Marca.Secundario(T.ConGoogle, () => EnNavegador(_modelo.EntrarConGoogle));
+            // Con el navegador fuera se puede volver a pedir: la vez anterior se rinde.
+            if (_enNavegador) _cuerpo.Children.Add(google); else Boton(google);
+        }
         if (_modelo.ConMicrosoft) Boton(Marca.Secundario(T.ConMicrosoft, () => EnNavegador(_modelo.EntrarConMicrosoft)));
         if (_enNavegador) Texto(T.EsperandoGoogle, atenuado: true);
         Texto(T.ConCorreo, atenuado: true);
@@ -152,7 +164,12 @@ internal sealed class VentanaPanel : VentanaMarca
             Texto(T.SinHoras);
             Boton(Marca.Secundario(T.VerPlanes, _abrirAjustes));
         }
-        else if (_modelo.Derecho is { } derecho) Texto(T.Quedan(derecho.SegundosQuedan), atenuado: true);
+        else if (_modelo.Derecho is { } derecho)
+        {
+            // Como en los ajustes: en el plan gratis sin horas cuenta la prueba.
+            if (derecho.Plan != "gratis" || derecho.SegundosQuedan > 0) Texto(T.Quedan(derecho.SegundosQuedan), atenuado: true);
+            if (derecho.Plan == "gratis" && T.LineaPrueba(derecho.Prueba) is { } prueba) Texto(prueba, atenuado: true);
+        }
         Boton(Marca.Secundario(T.SubirGrabacion, () => _ = Subir()));
 
         var enviar = new ToggleSwitch { Header = T.EnviarActaAlTerminar, OnContent = T.Si, OffContent = T.No, IsOn = _modelo.Ajustes.EnviarActaAlTerminar };
