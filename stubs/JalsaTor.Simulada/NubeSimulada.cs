@@ -94,6 +94,9 @@ public sealed class NubeSimulada : IAsyncDisposable
 
     public void BorrarAudio(Guid id) { lock (_cerrojo) _reuniones[id].AudioBorrado = true; }
 
+    /// <summary>El próximo análisis de la reunión sale fallido; reintentarlo lo vuelve a hacer.</summary>
+    public void FallarAnalisis(Guid id) { lock (_cerrojo) _reuniones[id].FallaraAnalisis = true; }
+
     /// <summary>
     /// El navegador y el usuario en la página de autorización: entra con <paramref name="correo"/>
     /// y da la dirección de vuelta, con su código y su estado.
@@ -339,9 +342,10 @@ public sealed class NubeSimulada : IAsyncDisposable
         if (!r.Cerrada || r.Fallo is not null || r.ListaEn is not null) return r;
         if (++r.Hechos < Pasos.Length) return r;
         if (r.Trozos.Count == 0) { (r.Fallo, r.Hechos) = ("vacia", 0); return r; }
+        if (r.FallaraAnalisis) { (r.Fallo, r.Hechos, r.FallaraAnalisis) = ("analisis", 0, false); return r; }
         r.ListaEn = DateTimeOffset.UtcNow;
         r.Acta = HacerActa(r);
-        r.Cuenta.SegundosUsados += (int)Math.Ceiling(r.Segundos);
+        r.Cuenta.Gastar((int)Math.Ceiling(r.Segundos));
         foreach (var ia in r.Cuenta.Conexiones.Keys.ToList()) r.Cuenta.Conexiones[ia] = true;
         return r;
     }
@@ -599,6 +603,13 @@ public sealed class NubeSimulada : IAsyncDisposable
         public Dictionary<string, bool> Conexiones { get; } = [];
         public int SegundosQuedan => Math.Max(0, SegundosIncluidos - SegundosUsados) + SegundosExtra;
 
+        /// <summary>Lo que pasa de las horas incluidas sale de las extra.</summary>
+        public void Gastar(int segundos)
+        {
+            SegundosExtra = Math.Max(0, SegundosExtra - Math.Max(0, segundos - Math.Max(0, SegundosIncluidos - SegundosUsados)));
+            SegundosUsados += segundos;
+        }
+
         public JsonObject Usuario() => new() { ["id"] = Id, ["correo"] = Correo, ["nombre"] = null, ["idioma"] = null, ["guardarTranscripcion"] = true };
 
         public JsonObject Derecho() => new()
@@ -626,6 +637,7 @@ public sealed class NubeSimulada : IAsyncDisposable
         public int Dias { get; set; } = 1;
         public bool AudioBorrado { get; set; }
         public bool TranscripcionCaducada { get; set; }
+        public bool FallaraAnalisis { get; set; }
         /// <summary>Lo que dura la reunión: la pista más larga.</summary>
         public double Segundos => Trozos.GroupBy(t => t.Key.Item1).Select(g => g.Sum(t => t.Value.Segundos)).DefaultIfEmpty(0).Max();
     }

@@ -28,6 +28,9 @@ public sealed class ActaPruebas : ConNube
 
     private Task<(Guid, ActaLista)> Reunion() => Reunion((Pista.Mic, 2, 440), (Pista.Sistema, 3, 220));
 
+    /// <summary>Una nube que no responde: lo que se rechaza aquí no llega a pedirse.</summary>
+    private Nube SinRed() => new(new ClienteApi(new Uri("https://127.0.0.1:1/api/app"), Cliente.Identidad, Almacen, Http), Carpeta);
+
     [Fact]
     public async Task UnaAccionMarcadaSeGuardaEnLaNube()
     {
@@ -61,7 +64,8 @@ public sealed class ActaPruebas : ConNube
         Assert.Equal(["mal@"], leidas.Malas);
         Assert.Equal(["bea@otra.es", "luis@otra.es"], leidas.Validas);
         var once = EnvioActa.Leer(string.Join(",", Enumerable.Range(0, 11).Select(i => $"p{i}@otra.es"))).Validas;
-        Assert.Equal(400, (await Assert.ThrowsAsync<ErrorNube>(() => Nube.EnviarActa(id, true, once, null))).Status);
+        var muchos = await Assert.ThrowsAsync<ErrorNube>(() => SinRed().EnviarActa(id, true, once, null));
+        Assert.Equal((TipoError.Rechazado, "para", 400), (muchos.Tipo, muchos.Codigo, muchos.Status));
 
         var enviado = await Nube.EnviarActa(id, true, leidas.Validas, EnvioActa.LimpiarNota("  Lo de ayer  "), Ana,
             adjuntos: [Exportacion.PorDefecto, new Adjunto(QueExportar.Transcripcion, FormatoExportar.Docx)]);
@@ -93,9 +97,8 @@ public sealed class ActaPruebas : ConNube
         var txt = TranscripcionLimpia.Texto(acta.Titulo, "2 jun", null, transcripcion);
         Assert.Equal($"{acta.Titulo}\n2 jun\n\nMicrófono: minuto 1, 2.0 s de audio.\n\nSistema: minuto 1, 3.0 s de audio.\n", txt);
 
-        // Un par que no vale no llega a pedirse: esta nube no responde.
-        var sinRed = new Nube(new ClienteApi(new Uri("https://127.0.0.1:1/api/app"), Cliente.Identidad, Almacen, Http), Carpeta);
-        var e = await Assert.ThrowsAsync<ErrorNube>(() => sinRed.Exportar(id, QueExportar.Acta, FormatoExportar.Txt));
+        // Un par que no vale no llega a pedirse.
+        var e = await Assert.ThrowsAsync<ErrorNube>(() => SinRed().Exportar(id, QueExportar.Acta, FormatoExportar.Txt));
         Assert.Equal((TipoError.Rechazado, "formato"), (e.Tipo, e.Codigo));
     }
 
@@ -122,8 +125,7 @@ public sealed class ActaPruebas : ConNube
         Assert.InRange(mezcla.Length / 48_000d, 2.9, 3.2);
         double Rms(int desde, int hasta) => Math.Sqrt(mezcla[desde..hasta].Average(m => (double)m * m));
         Assert.True(Rms(24_000, 72_000) > 1.2 * Rms(110_000, 140_000));   // las dos pistas suman donde suenan las dos
-        await Task.Delay(100);
-        lock (avance) Assert.Equal(1, avance.Max());
+        Assert.True(await Esperar(() => { lock (avance) return avance.Contains(1); }));
 
         Servidor.BorrarAudio(id);
         var e = await Assert.ThrowsAsync<ErrorNube>(() => Nube.DescargarAudio(id, destino, new DecodificadorAac(), new CodificadorM4a()));

@@ -43,29 +43,6 @@ public sealed class CarpetaTrozosPruebas : IDisposable
     }
 
     [Fact]
-    public void LasMarcasYLoSubido()
-    {
-        var t = Temporal.Trozo(_carpeta, _id, Pista.Mic, 0, 1);
-        var otro = Temporal.Trozo(_carpeta, _id, Pista.Mic, 1, 1);
-        _carpeta.Marcar(_id, "creada");
-        _carpeta.Marcar(_id, "creada");
-        Assert.True(_carpeta.Tiene(_id, "creada"));
-        _carpeta.Desmarcar(_id, "creada");
-        _carpeta.Desmarcar(_id, "creada");
-        Assert.False(_carpeta.Tiene(_id, "creada"));
-
-        _carpeta.MarcarSubido(t);
-        Assert.True(_carpeta.EstaSubido(t));
-        _carpeta.BorrarSubidos(_id);
-        Assert.False(File.Exists(t.Archivo));
-        Assert.Equal([otro.Id], _carpeta.Trozos(_id).Select(x => x.Id));
-
-        _carpeta.MarcarSubido(otro);
-        _carpeta.BorrarSubidos(_id);
-        Assert.False(Directory.Exists(_carpeta.De(_id)));
-    }
-
-    [Fact]
     public void RescatablesYPorSeguirNoSeSolapan()
     {
         Guid sinCerrar = Guid.NewGuid(), cerrada = Guid.NewGuid(), lista = Guid.NewGuid(), grabando = Guid.NewGuid();

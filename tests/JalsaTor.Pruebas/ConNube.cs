@@ -51,13 +51,21 @@ public abstract class ConNube : IAsyncLifetime
         await Cuenta.Entrar(correo, CodigoDe(correo));
     }
 
-    /// <summary>Ana dentro, con una hora pagada por la prueba; da el id de su cuenta.</summary>
-    protected async Task<string> DentroConHoras()
+    /// <summary>Ana dentro, con las horas (una, si no) pagadas por la prueba; da el id de su cuenta.</summary>
+    protected async Task<string> DentroConHoras(int segundos = 3600)
     {
         await Entrar(Ana);
-        Servidor.DarHoras(Ana, 3600);
+        Servidor.DarHoras(Ana, segundos);
         await Cuenta.Refrescar();
         return Cuenta.Usuario!.Id;
+    }
+
+    /// <summary>Espera a que se cumpla, como mucho <paramref name="segundos"/>; da si se cumplió.</summary>
+    protected static async Task<bool> Esperar(Func<bool> condicion, double segundos = 30)
+    {
+        var limite = DateTime.UtcNow.AddSeconds(segundos);
+        while (!condicion() && DateTime.UtcNow < limite) await Task.Delay(20);
+        return condicion();
     }
 
     protected string CodigoDe(string correo)

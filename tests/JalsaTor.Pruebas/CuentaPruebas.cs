@@ -65,9 +65,7 @@ public sealed class CuentaPruebas : ConNube
     [Fact]
     public async Task UnaLicenciaQueLaNubeNoConoceSeOlvidaYSeAvisa()
     {
-        await Entrar(Ana);
-        Servidor.DarHoras(Ana, 3600);
-        await Cuenta.Refrescar();
+        await DentroConHoras();
         Assert.Equal(3600, Cuenta.Derecho!.SegundosQuedan);
 
         var perdida = false;
@@ -96,6 +94,7 @@ public sealed class CuentaPruebas : ConNube
         Assert.Equal(EstadoIa.SinConectar, Cuenta.Estado(await Cuenta.Conexiones(), "claude"));
 
         Assert.Equal("jalsator.com", (await Cuenta.EnlaceConectar("chatgpt")).Host);
+        Assert.Contains("cuenta=" + Cuenta.Usuario!.Id, (await Cuenta.EnlaceConectar("chatgpt")).Query);   // lo da la nube
         Assert.Equal("jalsator.com", (await Cuenta.EnlacePago("pro-mes")).Host);
         Assert.Equal("jalsator.com", (await Cuenta.EnlacePortal()).Host);
         // La nube no da enlace para lo que no conoce: el de siempre.

@@ -21,11 +21,11 @@ public sealed class GrabacionPruebas : ConNube
         return g;
     }
 
+    private Task[] Subidas() { lock (_subidas) return [.. _subidas]; }
+
     private async Task<ActaLista> Cerrar(Guid id)
     {
-        Task[] subidas;
-        lock (_subidas) subidas = [.. _subidas];
-        await Task.WhenAll(subidas);
+        await Task.WhenAll(Subidas());
         await Seguimiento.Cerrar(id);
         return await Seguimiento.EsperarActa(id);
     }
@@ -43,8 +43,8 @@ public sealed class GrabacionPruebas : ConNube
 
         g.Empezar();
         reloj.Start();
-        while (_subidas.Count < 2) await Task.Delay(50);   // el primer minuto de cada pista, ya arriba
-        await Task.WhenAll(_subidas.ToArray());
+        Assert.True(await Esperar(() => Subidas().Length >= 2));   // el primer minuto de cada pista, ya arriba
+        await Task.WhenAll(Subidas());
         Assert.True(Carpeta.Trozos(id).Where(t => t.Indice == 0).All(Carpeta.EstaSubido));
         await Task.Delay(300);
         await g.Terminar();
@@ -56,7 +56,11 @@ public sealed class GrabacionPruebas : ConNube
         Assert.Equal(60, trozos[0].Segundos, 1);           // las tramas de un AAC de verdad
         Assert.InRange(Carpeta.Segundos(id), 61, 3600);
         Assert.InRange(Carpeta.Segundos(id, Pista.Mic) - Carpeta.Segundos(id, Pista.Sistema), -3, 3);   // las dos pistas, a la par
-        lock (niveles) Assert.All(niveles, n => Assert.InRange(n, VigiaOtrosCallados.Umbral, 1));
+        lock (niveles)
+        {
+            Assert.NotEmpty(niveles);
+            Assert.All(niveles, n => Assert.InRange(n, VigiaOtrosCallados.Umbral, 1));
+        }
 
         var acta = await Cerrar(id);
 

@@ -2,6 +2,7 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using JalsaTor.Nucleo;
+using JalsaTor.Simulada;
 
 namespace JalsaTor.Pruebas;
 
@@ -53,9 +54,10 @@ public sealed class NucleoPruebas
     [Fact]
     public async Task ReintentaLoQueNoLlegaYNoElNoEnviado()
     {
-        var (api, red, _) = Cliente(503, 503, 200);
+        var (api, red, almacen) = Cliente(503, 503, 200);
+        almacen.Guardar("lic-1");
         await api.LlamarEnBruto("yo", null);
-        Assert.Equal(3, red.Llamadas);
+        Assert.Equal((3, "Bearer lic-1"), (red.Llamadas, red.Autorizacion));
 
         (api, red, _) = Cliente(502, 200);
         red.Cuerpo = """{"error":"no_enviado"}""";
@@ -65,22 +67,6 @@ public sealed class NucleoPruebas
         (api, red, _) = Cliente(504, 504, 504, 504, 504);
         e = await Assert.ThrowsAsync<ErrorNube>(() => api.LlamarEnBruto("yo", null));
         Assert.Equal((TipoError.SinRed, 4), (e.Tipo, red.Llamadas));
-    }
-
-    [Fact]
-    public async Task Un401BorraLaLicenciaYLoAvisa()
-    {
-        var (api, red, almacen) = Cliente(401);
-        almacen.Guardar("lic-1");
-        var perdida = false;
-        api.LicenciaPerdida += () => perdida = true;
-
-        var e = await Assert.ThrowsAsync<ErrorNube>(() => api.LlamarEnBruto("yo", null));
-
-        Assert.Equal("Bearer lic-1", red.Autorizacion);
-        Assert.Equal(TipoError.Licencia, e.Tipo);
-        Assert.True(perdida);
-        Assert.Null(almacen.Leer());
     }
 
     [Fact]
@@ -108,10 +94,10 @@ public sealed class NucleoPruebas
         Assert.Throws<ArgumentOutOfRangeException>(() => acta.ConAccion(2, true));
     }
 
-    private static (ClienteApi, Red, AlmacenEnMemoria) Cliente(params int[] respuestas)
+    private static (ClienteApi, Red, LicenciaEnMemoria) Cliente(params int[] respuestas)
     {
         var red = new Red(respuestas);
-        var almacen = new AlmacenEnMemoria();
+        var almacen = new LicenciaEnMemoria();
         var api = new ClienteApi(new Uri("https://nube.test/api/app"), new IdentidadApp("1.0.0", "1", "pc", "Linux", "web"),
             almacen, new HttpClient(red), new PoliticaReintentos { Dormir = (_, _) => Task.CompletedTask });
         return (api, red, almacen);
@@ -130,13 +116,5 @@ public sealed class NucleoPruebas
             var status = respuestas[Math.Min(Llamadas++, respuestas.Length - 1)];
             return Task.FromResult(new HttpResponseMessage((HttpStatusCode)status) { Content = new StringContent(Cuerpo) });
         }
-    }
-
-    private sealed class AlmacenEnMemoria : IAlmacenLicencia
-    {
-        private string? _licencia;
-        public string? Leer() => _licencia;
-        public void Guardar(string licencia) => _licencia = licencia;
-        public void Borrar() => _licencia = null;
     }
 }

@@ -45,6 +45,32 @@ public sealed class ReglasPruebas : ConNube
     }
 
     [Fact]
+    public async Task LasHorasSeGastanYSinEllasNoHayReunion()
+    {
+        var id = Guid.NewGuid();
+        Carpeta.ApuntarCuenta(id, await DentroConHoras(30));
+        Temporal.Trozo(Carpeta, id, Pista.Mic, 0, 60);
+        await Seguimiento.Cerrar(id);
+        await Seguimiento.EsperarActa(id);
+
+        await Cuenta.Refrescar();
+        Assert.Equal((0, null), (Cuenta.Derecho!.SegundosQuedan, Cuenta.Derecho.Prueba));   // SinHoras, como lo lee Modelo
+        Assert.Equal(TipoError.SinPlan, (await Assert.ThrowsAsync<ErrorNube>(() => Nube.CrearReunion(Guid.NewGuid(), DateTimeOffset.UtcNow))).Tipo);
+    }
+
+    [Fact]
+    public async Task UnAnalisisFallidoSeReintentaAlCerrarOtraVez()
+    {
+        var id = await ReunionConTrozos(10);
+        Servidor.FallarAnalisis(id);
+        await Seguimiento.Cerrar(id);
+        Assert.Equal(TipoError.Rechazado, (await Assert.ThrowsAsync<ErrorNube>(() => Seguimiento.EsperarActa(id))).Tipo);
+
+        await Seguimiento.Cerrar(id);                       // lo que hace Modelo.Reintentar
+        Assert.Equal(id, Guid.Parse((await Seguimiento.EsperarActa(id)).Id));
+    }
+
+    [Fact]
     public async Task LaHoraDeLaReunionNoDependeDelIdiomaDeWindows()
     {
         var antes = System.Globalization.CultureInfo.CurrentCulture;
