@@ -590,8 +590,9 @@ internal sealed class Modelo
         catch (ErrorNube e)
         {
             // A cloud error while closing keeps the meeting, so Reintentar can close it again, and
-            // shows the error with the message. A lost licence stays on the sign-in screen.
-            Poner(() => { Mensaje = T.Error(e); if (e.Tipo != TipoError.Licencia) Estado = Estado.Error; });
+            // shows the error with the message. A lost licence stays on the sign-in screen and lets
+            // the meeting go, so the pass after signing in closes it.
+            Poner(() => { Mensaje = T.Error(e); if (e.Tipo == TipoError.Licencia) Reunion = null; else Estado = Estado.Error; });
             return;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException)
