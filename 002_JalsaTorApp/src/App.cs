@@ -36,7 +36,7 @@ internal sealed class App(bool alIniciar, string[] args) : Application
         _modelo = new Modelo(_ui, notificaciones.Mostrar);
         // El instalador de Velopack es Update.exe: mientras corre, la versión nueva espera.
         _puerta = new PuertaActualizacion(new FuenteVelopack(), () => Process.GetProcessesByName("Update").Length > 0);
-        _panel = new VentanaPanel(_modelo, _puerta, AbrirActa, AbrirReunion, AbrirAjustes);
+        _panel = new VentanaPanel(_modelo, _puerta, AbrirReunion, AbrirAjustes);
         notificaciones.Iniciar();
 
         _bandeja = new Bandeja("JalsaTor.ico", Menu, _panel.Traer);

@@ -168,6 +168,7 @@ internal sealed class Modelo
         }
 
         await Refrescar(); // refresca las horas y comprueba que el equipo sigue en el plan
+        if (!_cuenta.Dentro) return; // la licencia se quitó mientras estaba cerrado: se queda en entrar
         // La reunión que dejó el equipo cortado, si la hay: se sigue grabando.
         var cortada = _carpeta.ParaReanudar(DateTime.UtcNow, _cuenta.Usuario?.Id);
         if (cortada is { } id)
@@ -191,6 +192,7 @@ internal sealed class Modelo
         // Input without '@' is ignored with no message. The stored email is trimmed only after the
         // server accepts it.
         if (!correo.Contains('@')) return;
+        Interlocked.Exchange(ref _vueltaGoogle, null)?.TrySetCanceled(); // Google, si estaba fuera, se rinde sin decir nada
         await Hacer(async () =>
         {
             await _cuenta.PedirCodigo(correo);
@@ -231,8 +233,8 @@ internal sealed class Modelo
             AbrirUrl(p.Url);
             string direccion;
             // WaitAsync throws TimeoutException after ten minutes. A cancelled source throws
-            // TaskCanceledException. Both become Cancelado, unless a newer attempt cancelled this
-            // one: then it ends quietly and leaves the newer one's lance in place.
+            // TaskCanceledException. Both become Cancelado, unless a newer attempt or the e-mail sign-in
+            // cancelled this one: then it ends quietly and leaves the newer one's lance in place.
             try { direccion = await vuelta.Task.WaitAsync(TimeSpan.FromMinutes(10)); }
             catch (Exception e) when (e is TimeoutException or TaskCanceledException)
             {
@@ -613,6 +615,7 @@ internal sealed class Modelo
             AvisoCorreoEsError = false;
             Estado = Estado.Acta;
         });
+        await RefrescarDerecho(); // lo que queda después de esta reunión, para la pantalla y SinHoras
     }
 
     /// <summary>

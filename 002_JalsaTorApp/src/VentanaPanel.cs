@@ -17,7 +17,6 @@ internal sealed class VentanaPanel : VentanaMarca
 {
     private readonly Modelo _modelo;
     private readonly PuertaActualizacion _puerta;
-    private readonly Action<ActaLista> _abrirActa;
     private readonly Func<Guid?, Task> _abrirReunion;
     private readonly Action _abrirAjustes;
     private readonly StackPanel _cuerpo = new() { Spacing = 12, Padding = new(32, 24, 32, 24) };
@@ -31,13 +30,11 @@ internal sealed class VentanaPanel : VentanaMarca
     private ProgressBar? _micro, _sistema;
     private bool _enNavegador;
 
-    public VentanaPanel(Modelo modelo, PuertaActualizacion puerta, Action<ActaLista> abrirActa,
-        Func<Guid?, Task> abrirReunion, Action abrirAjustes)
+    public VentanaPanel(Modelo modelo, PuertaActualizacion puerta, Func<Guid?, Task> abrirReunion, Action abrirAjustes)
         : base(440, 640, 360, 480)
     {
         _modelo = modelo;
         _puerta = puerta;
-        _abrirActa = abrirActa;
         _abrirReunion = abrirReunion;
         _abrirAjustes = abrirAjustes;
         Title = "JalsaTor";
@@ -93,7 +90,8 @@ internal sealed class VentanaPanel : VentanaMarca
                     break;
                 case Estado.Acta:
                     Titulo(T.Acta);
-                    if (_modelo.Acta is { } acta) Boton(Marca.Principal(T.AbrirActa, () => _abrirActa(acta)));
+                    // Se lee de la nube, con lo marcado y respondido desde que llegó.
+                    if (_modelo.Reunion is { } id) Boton(Marca.Principal(T.AbrirActa, () => _ = _abrirReunion(id)));
                     Boton(Marca.Secundario(T.Nueva, _modelo.Nueva));
                     AvisoCorreo();
                     break;
@@ -137,7 +135,9 @@ internal sealed class VentanaPanel : VentanaMarca
         if (_enNavegador) Texto(T.EsperandoGoogle, atenuado: true);
         Texto(T.ConCorreo, atenuado: true);
         _cuerpo.Children.Add(_correo);
-        Boton(Marca.Principal(T.Continuar, () => _ = _modelo.PedirCodigo(_correo.Text)));
+        var continuar = Marca.Principal(T.Continuar, () => _ = _modelo.PedirCodigo(_correo.Text));
+        // Y con el correo también: pedir el código deja a Google.
+        if (_enNavegador) _cuerpo.Children.Add(continuar); else Boton(continuar);
     }
 
     private void EnNavegador(Func<Task> entrar)
