@@ -408,7 +408,9 @@ internal static class T
     public static string Error(ErrorNube e) => e.Tipo switch
     {
         TipoError.SinRed => E("Sin conexión. El audio está a salvo en este PC y se sube solo cuando vuelva la red.", "No connection. The audio is safe on this PC and uploads when the network is back."),
-        TipoError.SinPlan or TipoError.Tope => SinHoras,
+        TipoError.SinPlan => SinHoras,
+        TipoError.Tope => E("Demasiadas peticiones en poco tiempo. Espera un momento y vuelve a probar: el audio está a salvo en este PC.",
+                            "Too many requests in a short time. Wait a moment and try again: the audio is safe on this PC."),
         TipoError.Licencia or TipoError.SinEntrar => E("Tu sesión ha caducado. Entra otra vez: el audio está a salvo en este PC y se sube al entrar.",
                                                                "Your session expired. Sign in again: the audio is safe on this PC and uploads when you do."),
         TipoError.Cancelado => E("No se terminó de entrar en el navegador. Prueba otra vez.",

@@ -258,9 +258,9 @@ internal sealed class VentanaAjustes : VentanaMarca
     private async Task MirarIas()
     {
         if (_modelo.CorreoCuenta is null) return;     // sin cuenta no hay conexiones que mirar
-        // The error text is cleared only on a successful read, so a failed unlink stays visible
-        // through the re-read that follows it.
-        try { _conexiones = await _modelo.Conexiones(); _errorIas = null; }
+        // The error text is cleared only when another unlink starts, so a failed unlink stays
+        // visible through the re-reads that follow it.
+        try { _conexiones = await _modelo.Conexiones(); }
         catch (ErrorNube ex)
         {
             Registro.Escribir($"conexiones: {ex.Tipo} {ex.Codigo}");
@@ -317,6 +317,7 @@ internal sealed class VentanaAjustes : VentanaMarca
 
     private async Task Desconectar(string ia)
     {
+        _errorIas = null;
         try { await _modelo.QuitarConexion(ia); }
         catch (ErrorNube ex) { Registro.Escribir($"conexion_quitar: {ex.Tipo} {ex.Codigo}"); _errorIas = T.NoDesconectada; }
         // The list is re-read after both success and failure so the row reflects the real state
