@@ -113,12 +113,17 @@ public sealed class Grabacion : IDisposable
             catch (Exception error) { Registro.Escribir("parar fuente: " + error.GetType().Name); }
         }
         // Each track is filled up to the final time under the lock, then closing is awaited
-        // outside it so incoming callbacks never wait on disk work.
+        // outside it so incoming callbacks never wait on disk work. A disk that fails (full or
+        // gone) is only noted, so every track is still closed and the folder unmarked.
         using (var cerrojo = _cerrojo.EnterScope())
         {
-            foreach (var pista in _pistas.Values) pista.Rellenar(Hora());
+            foreach (var (pista, guardada) in _pistas) Escribir(pista, Hora(), () => guardada.Rellenar(Hora()), cuentaBien: false);
         }
-        await Task.WhenAll(_pistas.Values.Select(p => p.Cerrar()));
+        try { await Task.WhenAll(_pistas.Values.Select(p => Task.Run(p.Cerrar))); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            Registro.Escribir($"grabación {Id}: una pista no se cierra ({error.GetType().Name}: {error.Message})");
+        }
         _carpeta.Desmarcar(Id, "grabando");
         Registro.Escribir($"grabación {Id} termina ({_carpeta.Segundos(Id):F1} s en disco)");
     }

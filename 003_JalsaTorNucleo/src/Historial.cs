@@ -26,7 +26,7 @@ public sealed class Historial
         lock (_cerrojo)
         {
             // Sorting at read time keeps the newest first whatever order the file holds.
-            return Leer().OrderByDescending(r => r.Fecha).ToList();
+            return (Leer() ?? []).OrderByDescending(r => r.Fecha).ToList();
         }
     }
 
@@ -37,7 +37,8 @@ public sealed class Historial
         if (!Guid.TryParse(acta.Id, out var id)) return;
         lock (_cerrojo)
         {
-            var lista = Leer();
+            // A list that could not be read is not saved over, so the ones on disk are not lost.
+            if (Leer() is not { } lista) return;
             // Removing first keeps a single entry per Id, so calling again updates rather than
             // duplicates.
             lista.RemoveAll(r => r.Id == id);
@@ -52,8 +53,7 @@ public sealed class Historial
     {
         lock (_cerrojo)
         {
-            var lista = Leer();
-            if (lista.RemoveAll(r => r.Id == id) > 0) Guardar(lista);
+            if (Leer() is { } lista && lista.RemoveAll(r => r.Id == id) > 0) Guardar(lista);
         }
     }
 
@@ -67,7 +67,8 @@ public sealed class Historial
     }
 
     // ---------------------------------------------------------------
-    private List<ReunionGuardada> Leer()
+    /// <returns>Null si el archivo está pero no se puede leer ahora</returns>
+    private List<ReunionGuardada>? Leer()
     {
         try
         {
@@ -79,16 +80,20 @@ public sealed class Historial
             var reuniones = new List<ReunionGuardada>();
             foreach (var nodo in array.OfType<JsonObject>())
             {
-                // Entries lacking a valid id or date are skipped; a missing title becomes an empty
-                // string.
-                if (!Guid.TryParse(nodo["id"]?.GetValue<string>(), out var id)) continue;
-                if (nodo["fecha"]?.GetValue<DateTimeOffset>() is not { } fecha) continue;
-                reuniones.Add(new(id, nodo["titulo"]?.GetValue<string>() ?? "", fecha));
+                // Entries lacking a valid id or date are skipped, whatever the others hold; a
+                // missing title, or one that is not text, becomes an empty string.
+                if (!(nodo["id"] is JsonValue i && i.TryGetValue(out string? texto) && Guid.TryParse(texto, out var id))) continue;
+                if (!(nodo["fecha"] is JsonValue f && f.TryGetValue(out DateTimeOffset fecha))) continue;
+                reuniones.Add(new(id, nodo["titulo"] is JsonValue t && t.TryGetValue(out string? titulo) ? titulo : "", fecha));
             }
             return reuniones;
         }
-        catch (Exception error) when (error is IOException or JsonException
-                                              or UnauthorizedAccessException
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            Registro.Escribir("historial: no se pudo leer (" + error.GetType().Name + ")");
+            return null;
+        }
+        catch (Exception error) when (error is JsonException
                                               or InvalidOperationException
                                               or FormatException)
         {

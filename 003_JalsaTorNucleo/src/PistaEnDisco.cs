@@ -197,10 +197,9 @@ public sealed class PistaEnDisco : IDisposable
     {
         if (_fichero is null) return;
         var nombre = _fichero.Name;
-        _fichero.Flush(true);
-        _fichero.Dispose();
-        _fichero = null;
-        _sinVolcar = 0;
+        // Released even when the flush fails (disk full), so the file is not left open.
+        try { _fichero.Flush(true); }
+        finally { _fichero.Dispose(); _fichero = null; _sinVolcar = 0; }
         // Deletion needs both the flag and a zero length, so a file with audio is never lost.
         if (borrar && new FileInfo(nombre).Length == 0) File.Delete(nombre);
     }

@@ -186,4 +186,23 @@ public sealed class ActaPruebas : ConNube
         historial.Olvidar();
         Assert.Empty(historial.Todas());
     }
+
+    [Fact]
+    public void UnHistorialQueNoSeLeeNoSeBorraAlApuntar()
+    {
+        var archivo = Path.Combine(Tmp.Ruta, "historial.json");
+        var historial = new Historial(archivo);
+        var vieja = new ActaLista { Id = Guid.NewGuid().ToString(), Titulo = "Vieja", Fecha = DateTimeOffset.Now.AddDays(-1) };
+        historial.Apuntar(vieja);
+        ActaLista Nueva() => new() { Id = Guid.NewGuid().ToString(), Titulo = "Nueva", Fecha = DateTimeOffset.Now };
+
+        using (new FileStream(archivo, FileMode.Open, FileAccess.Read, FileShare.None))   // otro lo tiene cogido
+            historial.Apuntar(Nueva());
+        Assert.Contains(historial.Todas(), r => r.Titulo == "Vieja");
+
+        // Una entrada con el id que no es texto se salta; las demás siguen.
+        File.WriteAllText(archivo, File.ReadAllText(archivo).TrimEnd(']') + """,{"id":7,"titulo":"Rara","fecha":"2026-01-01T00:00:00+00:00"}]""");
+        historial.Apuntar(Nueva());
+        Assert.Equal(["Nueva", "Vieja"], historial.Todas().Select(r => r.Titulo));
+    }
 }

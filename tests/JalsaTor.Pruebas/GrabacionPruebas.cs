@@ -71,6 +71,28 @@ public sealed class GrabacionPruebas : ConNube
     }
 
     [Fact]
+    public async Task ConElDiscoLlenoAlTerminarSeCierraLaOtraPistaYSeDesmarca()
+    {
+        var id = Guid.NewGuid();
+        var reloj = new Stopwatch();
+        var sistema = FuenteSimulada.Tono(220, 0.3, 600, 44_100, 2, Ritmo);
+        using var g = new Grabacion(id, Carpeta, new CodificadorAac(), FuenteSimulada.Tono(440, 0.3, 600, 48_000, 1, Ritmo),
+            sistema, () => reloj.Elapsed.TotalSeconds * Ritmo) { SinTemporizador = true };
+        g.Empezar();
+        sistema.Parar();                                    // del sistema no llega nada: su pista se rellena al terminar
+        // Su segundo trozo cae en un disco lleno: /dev/full no admite nada.
+        File.CreateSymbolicLink(Path.ChangeExtension(Carpeta.Archivo(id, Pista.Sistema, 1), ".pcm"), "/dev/full");
+        reloj.Start();
+        Assert.True(await Esperar(() => Carpeta.SiguienteIndice(id, Pista.Mic) >= 1));
+        await Task.Delay(500);
+        await g.Terminar();
+
+        Assert.False(Carpeta.Tiene(id, "grabando"));
+        Assert.Empty(Directory.EnumerateFiles(Carpeta.De(id), "mic-*.pcm"));   // el último trozo del micro, codificado
+        Assert.Equal(1, Carpeta.SiguienteIndice(id, Pista.Sistema));           // y del sistema, lo que cupo
+    }
+
+    [Fact]
     public async Task SigueLaReunionQueSeCortoDondeSeQuedo()
     {
         var cuenta = await DentroConHoras();
