@@ -94,6 +94,8 @@ public sealed class FuenteSalidas : IFuenteAudio, IDisposable
       if(!_encendida)return;
       _encendida=false;
       using(_cerrojoMezcla.EnterScope())_mezclando=false;
+      //El reloj se para con la fuente: al volver a empezar, lo sacado sigue a la par y no se debe la pausa.
+      _reloj.Stop();
       // Cleared so that a later Empezar starts from a state where notices can schedule revisions
       // again.
       Volatile.Write(ref _revisionProgramada,0);
