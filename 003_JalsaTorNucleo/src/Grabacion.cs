@@ -117,7 +117,8 @@ public sealed class Grabacion : IDisposable
         // gone) is only noted, so every track is still closed and the folder unmarked.
         using (var cerrojo = _cerrojo.EnterScope())
         {
-            foreach (var (pista, guardada) in _pistas) Escribir(pista, Hora(), () => guardada.Rellenar(Hora()), cuentaBien: false);
+            var hora = Hora();
+            foreach (var (pista, guardada) in _pistas) Escribir(pista, hora, () => guardada.Rellenar(hora), cuentaBien: false);
         }
         try { await Task.WhenAll(_pistas.Values.Select(p => Task.Run(p.Cerrar))); }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
