@@ -120,7 +120,7 @@ public sealed class Grabacion : IDisposable
             var hora = Hora();
             foreach (var (pista, guardada) in _pistas) Escribir(pista, hora, () => guardada.Rellenar(hora), cuentaBien: false);
         }
-        try { await Task.WhenAll(_pistas.Values.Select(p => Task.Run(p.Cerrar))); }
+        try { await Task.WhenAll(_pistas.Values.Select(p => p.Cerrar())); }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
             Registro.Escribir($"grabación {Id}: una pista no se cierra ({error.GetType().Name}: {error.Message})");

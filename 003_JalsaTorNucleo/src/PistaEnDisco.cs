@@ -97,8 +97,17 @@ public sealed class PistaEnDisco : IDisposable
     public Task Cerrar()
     {
         using var _ = _cerrojo.EnterScope();
-        if (_enTrozo > 0) Rotar();
-        else CerrarFichero(borrar: true);
+        // A last chunk that cannot reach the disk (full or gone) is reported only once the chunks
+        // already queued are encoded, so none of them is left behind.
+        try
+        {
+            if (_enTrozo > 0) Rotar();
+            else CerrarFichero(borrar: true);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            return _cola.ContinueWith(_ => { throw error; }, TaskScheduler.Default);
+        }
         // The returned task completes only after every chunk queued so far has been encoded.
         return _cola;
     }
