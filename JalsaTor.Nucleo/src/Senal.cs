@@ -1,92 +1,32 @@
-using System.Buffers.Binary;
-using System.Runtime.InteropServices;
-
 namespace JalsaTor.Nucleo;
 
-/// <summary>
-/// Convierte lo que entrega una pista a mono en la frecuencia de destino, remuestreando solo
-/// cuando la frecuencia de la pista difiere.
-/// </summary>
-public sealed class ConversorPista(int destino)
+using System;
+
+/// <summary>La parte del audio que se puede comprobar sin tener audio delante.</summary>
+public static class Senal
 {
-    private FormatoAudio? _formato;
-    private Remuestreador? _remuestreador;
-
-    /// <summary>El formato que la pista trae ahora mismo.</summary>
-    public FormatoAudio? Formato => _formato;
-
-    /// <summary>
-    /// Lo que la pista ha entregado, intercalado en el formato dado → mono en la frecuencia de
-    /// destino. Si el formato cambió, el anterior se devuelve en <paramref name="anterior"/>.
-    /// </summary>
-    public float[] Procesar(ReadOnlySpan<float> intercalado, FormatoAudio formato, out FormatoAudio? anterior)
+    /// <summary>Media de canales, muestra a muestra. Si ya son uno, los devuelve tal cual.</summary>
+    public static float[] AMono(ReadOnlySpan<float> intercalado, int canales)
     {
-        anterior = null;
-        // An invalid format produces no samples and leaves the stored format untouched.
-        if (formato is not { Valido: true }) return [];
-
-        // A first valid format also counts as a change, with anterior set to null.
-        if (_formato is not { } visto || visto != formato)
+        // One channel or fewer returns a copy; zero channels never reaches the division.
+        if (canales <= 1) return intercalado.ToArray();
+        // A trailing incomplete frame is dropped: 7 samples in stereo give 3.
+        var mono = new float[intercalado.Length / canales];
+        for (var i = 0; i < mono.Length; i++)
         {
-            anterior = _formato;
-            _formato = formato;
-            // The resampler is rebuilt on every format change, so its state from the old frequency
-            // is never mixed in.
-            _remuestreador = formato.Frecuencia == destino ? null : new Remuestreador(formato.Frecuencia, destino);
+            var suma = 0f;
+            for (var c = 0; c < canales; c++) suma += intercalado[i * canales + c];
+            // Averaging rather than summing keeps the result inside [-1, 1] when the inputs are.
+            mono[i] = suma / canales;
         }
-
-        // Channel downmixing always happens first, so the resampler only ever sees mono.
-        float[] mono = Senal.AMono(intercalado, formato.Canales);
-        return _remuestreador is null ? mono : _remuestreador.Procesar(mono);
+        return mono;
     }
-}
 
-/// <summary>De los bytes del sistema a coma flotante, sin depender de la alineación del buffer.</summary>
-public static class ConversorMuestras
-{
-    /// <summary>
-    /// Convierte el buffer entero de una pasada. Acepta enteros de 16, 24 o 32 bits y flotantes
-    /// de 32. Devuelve cuántos valores llenó, o 0 si el formato no se sabe leer; con
-    /// <paramref name="silencio"/> llena ceros.
-    /// </summary>
-    public static int AFloat(ReadOnlySpan<byte> bytes, int bits, bool esFloat, bool silencio, ref float[] destino)
+    /// <summary>Pasa a 16 bits, recortando lo que se salga de [-1, 1].</summary>
+    public static void AInt16(ReadOnlySpan<float> muestras, Span<short> destino)
     {
-        if (bits is not (16 or 24 or 32)) return 0;
-
-        // Trailing bytes that do not fill a whole sample are ignored; 10 bytes at 24 bits give 3
-        // values.
-        int valores = bytes.Length / (bits / 8);
-        if (valores == 0) return 0;
-        // The buffer only grows, so destino may be longer than valores and only the first valores
-        // entries are filled.
-        if (destino.Length < valores) destino = new float[valores];
-
-        var salida = destino.AsSpan(0, valores);
-        // Silence still reports the real count so timing downstream stays the same.
-        if (silencio) { salida.Clear(); return valores; }
-
-        if (esFloat && bits == 32)
-        {
-            // Cast reads unaligned data per element, so the system buffer can have any alignment.
-            MemoryMarshal.Cast<byte, float>(bytes[..(valores * 4)]).CopyTo(salida);
-            return valores;
-        }
-        // Float data is only accepted at 32 bits.
-        if (esFloat) return 0;
-
-        if (bits == 16)
-            for (int i = 0; i < valores; i++) salida[i] = BinaryPrimitives.ReadInt16LittleEndian(bytes[(i * 2)..]) / 32768f;
-        else if (bits == 24)
-            for (int i = 0; i < valores; i++)
-            {
-                // Tres bytes en little-endian, subidos a la parte alta de un entero de 32 bits.
-                var b = bytes.Slice(i * 3, 3);
-                // Shifting into the top byte keeps the sign, so 0x800000 becomes -1.0 and 0x7FFFFF
-                // is just under 1.0.
-                salida[i] = (((b[2] << 24) | (b[1] << 16) | (b[0] << 8)) / 2147483648f);
-            }
-        else
-            for (int i = 0; i < valores; i++) salida[i] = BinaryPrimitives.ReadInt32LittleEndian(bytes[(i * 4)..]) / 2147483648f;
-        return valores;
+        // The destination must be at least as long as the input, otherwise indexing throws.
+        for (var i = 0; i < muestras.Length; i++)
+            destino[i] = (short)Math.Round(Math.Clamp(muestras[i], -1f, 1f) * 32767f);
     }
 }
