@@ -6,7 +6,7 @@ using System.Text.Json.Serialization.Metadata;
 
 namespace JalsaTor.Nucleo;
 
-/// <summary>18.27: cómo se espera a reintentar. La espera va aparte para poder sustituirla en las pruebas y que no duerman de verdad.</summary>
+/// <summary>Cómo se espera a reintentar. La espera va aparte para poder sustituirla en las pruebas y que no duerman de verdad.</summary>
 public sealed record PoliticaReintentos(
     int Intentos = 4,
     double EsperaBase = 0.5,
@@ -27,11 +27,11 @@ public sealed record PoliticaReintentos(
 }
 
 /// <summary>
-/// 18.16a: la única puerta por la que el programa habla con la nube.
+/// La única puerta por la que el programa habla con la nube.
 /// </summary>
 public sealed class ClienteApi
 {
-    /// <summary>La nube (18.27): URL de <i>app/</i>.</summary>
+    /// <summary>La nube: URL de <i>app/</i>.</summary>
     public static readonly Uri Produccion = new("https://jalsator.com/api/app");
 
     internal static readonly JsonSerializerOptions Opciones = JsonApp.Default.Options;
@@ -44,10 +44,10 @@ public sealed class ClienteApi
     private readonly IAlmacenLicencia _almacen;
     private readonly HttpClient _http;
 
-    /// <remarks>18.30: avisa cuando la nube rechaza la licencia (HTTP 401) y se ha borrado, para que vuelva a entrar.</remarks>
+    /// <remarks>Avisa cuando la nube rechaza la licencia (HTTP 401) y se ha borrado, para que vuelva a entrar.</remarks>
     public event Action? LicenciaPerdida;
 
-    /// <summary>La política de reintentos (18.27).</summary>
+    /// <summary>La política de reintentos.</summary>
     private readonly PoliticaReintentos _reintentos;
 
     public ClienteApi(Uri api, IdentidadApp identidad, IAlmacenLicencia almacen, HttpClient http, PoliticaReintentos? reintentos = null)
@@ -74,7 +74,7 @@ public sealed class ClienteApi
         catch (JsonException) { Registro.Escribir(accion + ": respuesta que no se entiende"); throw new ErrorNube(TipoError.Servidor, "respuesta", 0, null); }
     }
 
-    internal async Task<byte[]> LlamarEnBruto(string accion, JsonObject? campos, bool autenticada = true, CancellationToken ct = default, /*18.27*/ bool reintentar = true)
+    internal async Task<byte[]> LlamarEnBruto(string accion, JsonObject? campos, bool autenticada = true, CancellationToken ct = default, bool reintentar = true)
     {
         // A null field set is sent as an empty JSON object, never as an empty body.
         var cuerpo = (campos ?? []).ToJsonString(Opciones);
@@ -152,7 +152,7 @@ public sealed class ClienteApi
         {
             (502, "no_enviado") => TipoError.NoEnviado,   // 502: «no se ha ido ninguno», no «sin red»
             (401, "codigo_mal") or (400, "codigo") => TipoError.CodigoMal,
-            (401, "token") => TipoError.Token,           // 18.16a nº13: un «revocado» no es un «token mal pegado»
+            (401, "token") => TipoError.Token,           // un «revocado» no es un «token mal pegado»
             (401, _) => TipoError.Licencia,              // la licencia que la nube no conoce: hay que volver a entrar
             (402, _) => TipoError.SinPlan,
             (429, _) => TipoError.Tope,
@@ -160,12 +160,12 @@ public sealed class ClienteApi
             (422, _) => TipoError.Vacia,
             (409, "no_lista") => TipoError.NoLista,
             (409, "estado") => TipoError.Estado,
-            (409, "cuenta_unida") => TipoError.CuentaUnida,   // 18.16a nº12
+            (409, "cuenta_unida") => TipoError.CuentaUnida,
             (409, _) => TipoError.Rechazado,
-            (404, "sin_transcripcion") => TipoError.Caducada,  // 18.16a nº11
+            (404, "sin_transcripcion") => TipoError.Caducada,
             (404, _) => TipoError.NoExiste,
             (426, _) => TipoError.Actualizar,
-            // los campos que el servidor rechaza (18.16a)
+            // los campos que el servidor rechaza
             (400, "para" or "nota" or "correo_desechable" or "reunionId" or "aMi" or "que" or "adjuntos" or "formato") => TipoError.Rechazado,
             (502, _) or (504, _) => TipoError.SinRed,
             _ => TipoError.Servidor,

@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 namespace JalsaTor.Nucleo;
 
 /// <summary>
-/// 18.16a: la cuenta — entrar con el código del correo (<c>codigo_pedir</c> + <c>codigo_entrar</c>), con Google o con Microsoft, y los enlaces de pago y de conexión.
+/// La cuenta — entrar con el código del correo (<c>codigo_pedir</c> + <c>codigo_entrar</c>), con Google o con Microsoft, y los enlaces de pago y de conexión.
 /// </summary>
 public sealed class Cuenta(ClienteApi cliente)
 {
@@ -14,33 +14,33 @@ public sealed class Cuenta(ClienteApi cliente)
     public Derecho? Derecho { get; private set; }
     public bool Dentro => cliente.HayLicencia;
 
-    /// <summary><c>codigo_pedir</c>: la nube pone el código y lo manda al correo. El idioma de los correos va en el cuerpo (18.27a).</summary>
+    /// <summary><c>codigo_pedir</c>: la nube pone el código y lo manda al correo. El idioma de los correos va en el cuerpo.</summary>
     public Task PedirCodigo(string correo, CancellationToken ct = default) =>
         cliente.LlamarEnBruto("codigo_pedir", new JsonObject { ["correo"] = correo.Trim(), ["idioma"] = Idioma.Codigo }, autenticada: false, ct);
 
-    /// <summary><c>codigo_entrar</c>: la licencia al almacén, el usuario y el derecho en la clase (18.16a).</summary>
+    /// <summary><c>codigo_entrar</c>: la licencia al almacén, el usuario y el derecho en la clase.</summary>
     public Task Entrar(string correo, string codigo, CancellationToken ct = default) =>
         EntrarCon("codigo_entrar", new() { ["correo"] = correo.Trim(), ["codigo"] = codigo.Trim() }, ct);
 
-    /// <summary><c>google_entrar</c> (18.13): el token que saca el navegador; el escritorio no verifica nada.</summary>
+    /// <summary><c>google_entrar</c>: el token que saca el navegador; el escritorio no verifica nada.</summary>
     public Task EntrarConGoogle(string idToken, CancellationToken ct = default) =>
         EntrarCon("google_entrar", new() { ["idToken"] = idToken }, ct);
 
-    /// <summary><c>microsoft_entrar</c> (18.13): el mismo viaje con el <i>idToken</i> de Microsoft.</summary>
+    /// <summary><c>microsoft_entrar</c>: el mismo viaje con el <i>idToken</i> de Microsoft.</summary>
     public Task EntrarConMicrosoft(string idToken, CancellationToken ct = default) =>
         EntrarCon("microsoft_entrar", new() { ["idToken"] = idToken }, ct);
 
-    /// <remarks>El aparato, la variante, la build y el idioma van siempre (18.17).</remarks>
+    /// <remarks>El aparato, la variante, la build y el idioma van siempre.</remarks>
     private async Task EntrarCon(string accion, JsonObject campos, CancellationToken ct)
     {
         campos["aparato"] = cliente.Identidad.Aparato;
         campos["variante"] = cliente.Identidad.Variante;
         campos["build"] = cliente.Identidad.Build;
-        campos["idioma"] = Idioma.Codigo;   // siempre (18.27a)
+        campos["idioma"] = Idioma.Codigo;   // siempre
 
         // Sign-in calls go out unauthenticated, so a 401 here never clears an existing licence.
         var respuesta = await cliente.Llamar(accion, campos, JsonApp.Default.RespuestaEntrar, autenticada: false, ct);
-        // 18.16a nº26: una respuesta sin licencia no mete en sesión.
+        // Una respuesta sin licencia no mete en sesión.
         if (respuesta.Licencia.Length == 0) throw new ErrorNube(TipoError.Servidor, "sin_licencia", 0, null);
         // The licence is stored before the user and right are set, so Dentro is already true when
         // they appear.
@@ -49,7 +49,7 @@ public sealed class Cuenta(ClienteApi cliente)
         Derecho = respuesta.Derecho;
     }
 
-    /// <summary>18.16a nº29: el usuario y el derecho se refrescan llamando a <i>yo</i>.</summary>
+    /// <summary>El usuario y el derecho se refrescan llamando a <i>yo</i>.</summary>
     public async Task Refrescar(CancellationToken ct = default)
     {
         var respuesta = await cliente.Llamar("yo", null, JsonApp.Default.RespuestaYo, ct: ct);
@@ -58,7 +58,7 @@ public sealed class Cuenta(ClienteApi cliente)
     }
 
     /// <summary>
-    /// 18.27a: el enlace para conectar una IA; si la nube no lo da, el de siempre.
+    /// El enlace para conectar una IA; si la nube no lo da, el de siempre.
     /// </summary>
     public async Task<Uri> EnlaceConectar(string ia, CancellationToken ct = default)
     {
@@ -69,11 +69,11 @@ public sealed class Cuenta(ClienteApi cliente)
         {
             return await Enlace("conectar_enlace", new JsonObject { ["ia"] = ia }, ct);
         }
-        // 18.29: la respuesta no llegaba o no traía enlace — la base de siempre y a dejar rastro.
+        // La respuesta no llegaba o no traía enlace — la base de siempre y a dejar rastro.
         catch (ErrorNube ex) { Registro.Escribir($"conectar_enlace {ia}: {ex.Message}"); return deSiempre; }
     }
 
-    /// <summary>El enlace de pago y el del portal (16.6, 16.8).</summary>
+    /// <summary>El enlace de pago y el del portal.</summary>
     public Task<Uri> EnlacePago(string producto, CancellationToken ct = default) => Enlace("pago_enlace", new() { ["producto"] = producto }, ct);
     public Task<Uri> EnlacePortal(CancellationToken ct = default) => Enlace("pago_portal", [], ct);
 
@@ -99,7 +99,7 @@ public sealed class Cuenta(ClienteApi cliente)
     public static readonly string[] Ias = ["claude", "chatgpt", "cursor"];
     public static readonly string[] Productos = ["pro-mes", "pro-anual", "horas-5", "horas-10", "horas-25"];
 
-    /// <summary><c>conexiones</c>: la lista de las IAs conectadas (16.6, 18.12 nº35).</summary>
+    /// <summary><c>conexiones</c>: la lista de las IAs conectadas.</summary>
     public async Task<List<ConexionIa>> Conexiones(CancellationToken ct = default)
     {
         var r = await cliente.Llamar("conexiones", [], JsonApp.Default.RespuestaConexiones, ct: ct);
@@ -109,7 +109,7 @@ public sealed class Cuenta(ClienteApi cliente)
     public Task QuitarConexion(string ia, CancellationToken ct = default) =>
         cliente.LlamarEnBruto("conexion_quitar", new() { ["ia"] = ia }, ct: ct);
 
-    /// <summary>El mejor estado de una IA entre sus conexiones (16.6/16.14); sin conexión, sin conectar.</summary>
+    /// <summary>El mejor estado de una IA entre sus conexiones; sin conexión, sin conectar.</summary>
     public static EstadoIa Estado(IEnumerable<ConexionIa> conexiones, string ia) =>
         conexiones.Where(c => c.Ia == ia).Select(c => c.Estado switch
         {
@@ -118,11 +118,11 @@ public sealed class Cuenta(ClienteApi cliente)
             _ => EstadoIa.SinConectar,
         }).DefaultIfEmpty(EstadoIa.SinConectar).Max();
 
-    /// <summary>Cuántas IAs ya ven reuniones (16.14).</summary>
+    /// <summary>Cuántas IAs ya ven reuniones.</summary>
     public static int CuantasVen(IReadOnlyList<ConexionIa> conexiones)
         => Ias.Count(ia => Estado(conexiones, ia) == EstadoIa.YaVeReuniones);
 
-    /// <summary>18.7: borrar la cuenta en la nube y olvidar la licencia.</summary>
+    /// <summary>Borrar la cuenta en la nube y olvidar la licencia.</summary>
     public async Task BorrarCuenta(CancellationToken ct = default)
     {
         // The licence is forgotten only after the cloud confirms the deletion; if the call throws,
@@ -133,7 +133,7 @@ public sealed class Cuenta(ClienteApi cliente)
         Derecho = null;
     }
 
-    /// <summary>«Cerrar sesión»: se revoca la licencia en la nube (<c>licencia_revocar</c>, 18.27) y, aunque falle, se olvida aquí.</summary>
+    /// <summary>«Cerrar sesión»: se revoca la licencia en la nube (<c>licencia_revocar</c>) y, aunque falle, se olvida aquí.</summary>
     public async Task Salir(CancellationToken ct = default)
     {
         // Any cloud error is ignored so sign-out always clears the local licence and state.

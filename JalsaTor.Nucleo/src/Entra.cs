@@ -2,11 +2,11 @@ using System.Net.Http;
 
 namespace JalsaTor.Nucleo;
 
-/// <summary>18.13: entrar con Microsoft, igual que con Google.</summary>
+/// <summary>Entrar con Microsoft, igual que con Google.</summary>
 public static class Entra
 {
     /// <summary>
-    /// El ID de cliente de la app de Microsoft (Microsoft Entra ID, 18.12 nº29). Vacío: entrar con Microsoft no está disponible.
+    /// El ID de cliente de la app de Microsoft (Microsoft Entra ID). Vacío: entrar con Microsoft no está disponible.
     /// </summary>
     public const string ClienteId = "";
 

@@ -4,10 +4,10 @@ using System.Text.Json.Nodes;
 
 namespace JalsaTor.Nucleo;
 
-/// <summary>18.14b ⇒ 18.30: el resultado de un envío: cuántos se enviaron y a quién.</summary>
+/// <summary>El resultado de un envío: cuántos se enviaron y a quién.</summary>
 public sealed record ResultadoEnvio(int Enviados, IReadOnlyList<string> Para);
 
-/// <summary>18.14b ⇒ 18.30: la línea partida en las direcciones válidas y las malas.</summary>
+/// <summary>La línea partida en las direcciones válidas y las malas.</summary>
 public sealed record Destinatarios(IReadOnlyList<string> Validas, IReadOnlyList<string> Malas)
 {
     /// <summary>
