@@ -648,7 +648,7 @@ internal sealed class Modelo
                 Avisos.IdEnvio(id),
                 T.EnvioFallido(T.Titulo(Historial.Todas().FirstOrDefault(r => r.Id == id)?.Titulo)),
                 T.ErrorEnvio(e),
-                rumbo: id));
+                reunion: id));
         }
     }
 
@@ -656,7 +656,7 @@ internal sealed class Modelo
     /// El aviso de que ya se puede abrir el acta de una reunión, que al pulsarlo lleva a ella.
     /// </summary>
     private void AvisarActa(Guid id, ActaLista acta) =>
-        _avisos.Dar(new Aviso(Avisos.IdActa(id), T.ActaListaAviso(T.Titulo(acta.Titulo)), T.PulsaParaAbrir, rumbo: id));
+        _avisos.Dar(new Aviso(Avisos.IdActa(id), T.ActaListaAviso(T.Titulo(acta.Titulo)), T.PulsaParaAbrir, reunion: id));
 
     /// <summary>
     /// Enseña un aviso en el mismo sitio que los del envío por correo.

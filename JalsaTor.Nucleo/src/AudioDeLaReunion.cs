@@ -189,7 +189,6 @@ public static class AudioDeLaReunion
     private static short[]? Cargar(TrozoBajado t, string pista, IDecodificadorAac decodificador,
         Action<string>? registrar)
     {
-        var indice = t.Indice;
         try
         {
             // Un archivo sin bytes también cuenta como vacío.
@@ -205,7 +204,7 @@ public static class AudioDeLaReunion
                                    or InvalidOperationException or COMException)
         {
             // Only the exception type name is logged, not its message.
-            registrar?.Invoke($"audio descargado: trozo {indice} de la pista {pista} roto o vacío, se deja en silencio ({ex.GetType().Name})");
+            registrar?.Invoke($"audio descargado: trozo {t.Indice} de la pista {pista} roto o vacío, se deja en silencio ({ex.GetType().Name})");
             return null;
         }
     }

@@ -23,7 +23,7 @@ public sealed record EstadoAudioServidor(DateTimeOffset? Caduca, bool Borrado, D
         {
             // Without a known expiry there is nothing to compare against.
             if (Caduca is not { } c) return null;
-            foreach (PlazoAudio p in Enum.GetValues(typeof(PlazoAudio)))
+            foreach (var p in Enum.GetValues<PlazoAudio>())
                 if (Fecha(p) is { } f && Math.Abs((f - c).TotalSeconds) < 60) return p;
             return null;
         }

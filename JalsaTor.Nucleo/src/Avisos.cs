@@ -3,12 +3,12 @@ using System.Globalization;
 namespace JalsaTor.Nucleo;
 
 /// <summary>Una notificación: su id (uno por aviso), el título, el texto y la reunión a la que lleva al pulsarla.</summary>
-public sealed class Aviso(string id, string titulo, string texto, Guid? rumbo = null)
+public sealed class Aviso(string id, string titulo, string texto, Guid? reunion = null)
 {
     public string Id { get; } = id;
     public string Titulo { get; } = titulo;
     public string Texto { get; } = texto;
-    public Guid? Reunion { get; } = rumbo;
+    public Guid? Reunion { get; } = reunion;
 }
 
 /// <summary>

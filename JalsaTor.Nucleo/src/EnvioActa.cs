@@ -33,20 +33,20 @@ public static partial class EnvioActa
     public static Destinatarios Leer(string escrito)
     {
         var buenos = new List<string>();
-        var para_mirar = new List<string>();
+        var paraMirar = new List<string>();
 
         // Without separators (or with only separators) the split still returns at least one piece,
         // possibly empty, which the length check below skips.
         foreach (var cacho in Separadores().Split((escrito ?? "").Trim()))
         {
-            var linea = cacho.Trim().Trim('<', '>');
-            if (linea.Length == 0) continue;
+            var direccion = cacho.Trim().Trim('<', '>');
+            if (direccion.Length == 0) continue;
 
             // The rejected piece keeps its angle brackets so the user sees exactly what was typed.
-            if (!EsCorreo(linea)) { para_mirar.Add(cacho.Trim()); continue; }
-            if (!buenos.Contains(linea.ToLowerInvariant())) buenos.Add(linea.ToLowerInvariant());
+            if (!EsCorreo(direccion)) { paraMirar.Add(cacho.Trim()); continue; }
+            if (!buenos.Contains(direccion.ToLowerInvariant())) buenos.Add(direccion.ToLowerInvariant());
         }
-        return new Destinatarios(buenos, para_mirar);
+        return new Destinatarios(buenos, paraMirar);
     }
 
     /// <summary>La nota recortada y limitada a <see cref="MaximaNota"/>; null si queda vacía.</summary>

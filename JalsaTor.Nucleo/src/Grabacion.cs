@@ -256,7 +256,7 @@ public sealed class Grabacion : IDisposable
     private readonly ICodificador _codificador;
     private readonly Dictionary<Pista, IFuenteAudio> _fuentes;
     private readonly Dictionary<Pista, PistaEnDisco> _pistas = [];
-    private readonly Dictionary<Pista, ConversorPista> _conversores = new() { [Pista.Mic] = new(48_000), [Pista.Sistema] = new(48_000) };
+    private readonly Dictionary<Pista, ConversorPista> _conversores = new() { [Pista.Mic] = new(PistaEnDisco.Frecuencia), [Pista.Sistema] = new(PistaEnDisco.Frecuencia) };
     private readonly Dictionary<Pista, double> _picos = new() { [Pista.Mic] = 0, [Pista.Sistema] = 0 };
     private readonly Func<double> _reloj;
     private readonly VigiaOtrosCallados _callados;

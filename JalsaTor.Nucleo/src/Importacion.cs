@@ -25,7 +25,7 @@ public static class Importacion
         try
         {
             pista.TrozoListo += trozoListo;
-            var conversor = new ConversorPista(48_000);
+            var conversor = new ConversorPista(PistaEnDisco.Frecuencia);
             long muestras = 0;
             int ultimo = -1;
             lector.Leer(ruta, (datos, canales, frecuencia) =>
@@ -52,7 +52,7 @@ public static class Importacion
         }
         finally
         {
-            pista?.Dispose();
+            pista.Dispose();
         }
     }
 }

@@ -107,7 +107,7 @@ public sealed class Nube
             var trozos = almacen.Trozos(id);
             var cuentas = almacen.Cuentas(id);
 
-            var aviso = new JsonObject
+            var recuento = new JsonObject
             {
                 ["mic"] = cuentas[Pista.Mic],
                 ["sistema"] = cuentas[Pista.Sistema],
@@ -121,7 +121,7 @@ public sealed class Nube
                     {
                         ["reunionId"] = Id(id),
                         ["segundos"] = Math.Round(almacen.Segundos(id), 1),
-                        ["trozos"] = aviso,
+                        ["trozos"] = recuento,
                         ["capturas"] = 0,
                     },
                     JsonApp.Default.RespuestaEstado,
@@ -169,11 +169,11 @@ public sealed class Nube
 
                     // El servidor dice que este trozo no está; se quita la
                     // marca de subido para que se mande entero.
-                    var aviso2 = trozo.Archivo + ".subido";
+                    var marca = trozo.Archivo + ".subido";
                     // Subir returns early for chunks the folder reports as uploaded. The marker
                     // file is removed first so that this chunk is actually sent again.
-                    if (File.Exists(aviso2))
-                        File.Delete(aviso2);
+                    if (File.Exists(marca))
+                        File.Delete(marca);
                     await Subir(trozo, ct);
                 }
             }
@@ -228,7 +228,7 @@ public sealed class Nube
     {
         var r = await api.Llamar(
             "acta_guardar",
-            new JsonObject { ["acta"] = System.Text.Json.JsonSerializer.SerializeToNode(acta, JsonApp.Default.ActaLista) },
+            new JsonObject { ["acta"] = JsonSerializer.SerializeToNode(acta, JsonApp.Default.ActaLista) },
             JsonApp.Default.RespuestaActa,
             autenticada: true,
             ct);
@@ -271,7 +271,7 @@ public sealed class Nube
             throw new ErrorNube(TipoError.Rechazado, "para", 400);
         // Only the explicit list is counted here. More than ten addresses in it is refused
         // whatever aMi is.
-        if (para.Count > 10)
+        if (para.Count > EnvioActa.MaximoPara)
             throw new ErrorNube(TipoError.Rechazado, "para", 400);
 
         JsonObject Cuerpo(bool conMi, IReadOnlyList<string> a)
@@ -296,12 +296,12 @@ public sealed class Nube
 
         try
         {
-            var r = System.Text.Json.JsonSerializer.Deserialize(datos, JsonApp.Default.RespuestaEnvio)
-                ?? throw new System.Text.Json.JsonException("null");
+            var r = JsonSerializer.Deserialize(datos, JsonApp.Default.RespuestaEnvio)
+                ?? throw new JsonException("null");
 
             return new ResultadoEnvio(r.Enviados, r.Para ?? []);
         }
-        catch (System.Text.Json.JsonException)
+        catch (JsonException)
         {
             // El envío salió aunque la respuesta no se entienda: se cuenta lo que se pidió.
             Registro.Escribir("acta_enviar: respuesta que no se entiende");
@@ -373,20 +373,20 @@ public sealed class Nube
 
         try
         {
-            var r = System.Text.Json.JsonSerializer.Deserialize(datos, JsonApp.Default.RespuestaExportar)
-                ?? throw new System.Text.Json.JsonException("null");
+            var r = JsonSerializer.Deserialize(datos, JsonApp.Default.RespuestaExportar)
+                ?? throw new JsonException("null");
             // An empty base64 field, and base64 that decodes to zero bytes, are both treated as an
             // unreadable response. Either way the caller gets Servidor "respuesta".
             if (string.IsNullOrEmpty(r.Base64))
                 throw new FormatException("vacío");
-            var bytes = System.Convert.FromBase64String(r.Base64);
+            var bytes = Convert.FromBase64String(r.Base64);
             if (bytes.Length == 0)
                 throw new FormatException("vacío");
             // A missing name becomes an empty string and a missing type becomes
             // application/octet-stream.
             return new FicheroExportado(r.Nombre ?? "", r.Tipo ?? "application/octet-stream", bytes);
         }
-        catch (Exception e) when (e is System.Text.Json.JsonException or FormatException)
+        catch (Exception e) when (e is JsonException or FormatException)
         {
             Registro.Escribir("exportar: respuesta que no se entiende");
             throw new ErrorNube(TipoError.Servidor, "respuesta");
@@ -447,9 +447,8 @@ public sealed class Nube
     /// </summary>
     public async Task DescargarAudio(Guid id, string destino, IDecodificadorAac decodificador, ICodificadorM4a codificador, IProgress<double>? progreso = null, CancellationToken ct = default)
     {
-        var http = api.Http;
         var audio = await AudioDescargar(id, ct);
-        await AudioDeLaReunion.Descargar(http, audio, destino, decodificador, codificador, progreso, ct);
+        await AudioDeLaReunion.Descargar(api.Http, audio, destino, decodificador, codificador, progreso, ct);
     }
 
     /// <summary>Pide al servidor que borre la reunión.</summary>
@@ -483,7 +482,7 @@ public sealed class Nube
             // response, and nothing is uploaded or confirmed.
             if (!Uri.TryCreate(sitio.Url, UriKind.Absolute, out var enlace)
                 || enlace.Scheme != Uri.UriSchemeHttps)
-                throw new System.Text.Json.JsonException("enlace");
+                throw new JsonException("enlace");
 
             // The method from the server is uppercased before use, so "put" and "PUT" behave
             // alike.
@@ -493,7 +492,7 @@ public sealed class Nube
             // unconfirmed.
             await api.LlamarEnBruto(confirmar, listo, autenticada: true, ct, reintentar: true);
         }
-        catch (System.Text.Json.JsonException)
+        catch (JsonException)
         {
             Registro.Escribir("subida: respuesta que no se entiende");
             throw new ErrorNube(TipoError.Servidor, "respuesta");

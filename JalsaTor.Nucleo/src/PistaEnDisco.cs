@@ -68,9 +68,9 @@ public sealed class PistaEnDisco : IDisposable
         // Silence goes in before the samples, so a gap in the incoming clock becomes zeros on disk
         // and the track stays aligned with real time.
         Ceros(_alineador.CerosAntes(hora, muestras.Length));
-        var a16 = new short[muestras.Length];
-        Senal.AInt16(muestras, a16);
-        Poner(a16);
+        var muestras16 = new short[muestras.Length];
+        Senal.AInt16(muestras, muestras16);
+        Poner(muestras16);
     }
 
     /// <summary>
@@ -215,8 +215,8 @@ public sealed class PistaEnDisco : IDisposable
 
     static Trozo? Codificar(CarpetaTrozos carpeta, Guid reunion, Pista pista, int indice, string pcm, ICodificador codificador)
     {
-        var acc = carpeta.Archivo(reunion, pista, indice);
-        var cod = Path.ChangeExtension(acc, ".cod");
+        var aac = carpeta.Archivo(reunion, pista, indice);
+        var cod = Path.ChangeExtension(aac, ".cod");
         try
         {
             if (new FileInfo(pcm).Length < 2)
@@ -230,14 +230,14 @@ public sealed class PistaEnDisco : IDisposable
 
             // The encoder's output is checked before it replaces the final file; with no frames
             // the .pcm stays for a later retry.
-            var (tramas, muestras, _) = Adts.Leer(File.ReadAllBytes(cod));
+            var (tramas, frecuencia, _) = Adts.Leer(File.ReadAllBytes(cod));
             if (tramas == 0) throw new InvalidDataException("AAC sin tramas");
 
             // Writing to .cod and moving it only once it is valid means a half-written AAC never
             // sits under the final name.
-            File.Move(cod, acc, true);
+            File.Move(cod, aac, true);
             File.Delete(pcm);
-            return new Trozo(reunion, pista, indice, Adts.Segundos(tramas, muestras), acc);
+            return new Trozo(reunion, pista, indice, Adts.Segundos(tramas, frecuencia), aac);
         }
         catch (Exception e)
         {

@@ -17,10 +17,10 @@ public static class VersionMinima
         var m = Patron.Match(texto?.Trim() ?? "");
         // Missing minor or patch parts count as 0: "2" equals "2.0.0". Nine digits always fit in
         // an int, so int.Parse cannot overflow.
-        int G(int i) => m.Groups[i].Success ? int.Parse(m.Groups[i].Value) : 0;
+        int Parte(int i) => m.Groups[i].Success ? int.Parse(m.Groups[i].Value) : 0;
         // Pre-release and build suffixes are accepted but ignored, so "1.2.3-beta" compares equal
         // to "1.2.3".
-        return m.Success ? (G(1), G(2), G(3)) : null;
+        return m.Success ? (Parte(1), Parte(2), Parte(3)) : null;
     }
 
     /// <summary>Lo que hay debajo de lo mínimo. Si no se entiende alguna de las dos cosas, no.</summary>

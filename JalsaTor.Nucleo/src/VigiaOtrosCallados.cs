@@ -38,7 +38,7 @@ public sealed class VigiaOtrosCallados
     private double? _ultimaVozTuya;
 
     // Cuándo se dio el último aviso.
-    private double _remontado = double.NegativeInfinity;
+    private double _ultimoAviso = double.NegativeInfinity;
     private int _turnosTuyos;
 
     /// <param name="plazo">El tiempo entre la última vez que el otro habló y el aviso.</param>
@@ -60,8 +60,8 @@ public sealed class VigiaOtrosCallados
 
         // Each reading counts for at most one second of voice, so a gap between readings does not
         // inflate the sum.
-        var fuera = Math.Clamp(hora - antes, 0, 1);
-        if (sistema > Umbral) _otrosRecientes.Add((hora, fuera));
+        var transcurrido = Math.Clamp(hora - antes, 0, 1);
+        if (sistema > Umbral) _otrosRecientes.Add((hora, transcurrido));
         // Only the last ten seconds count: the other side must total two seconds of voice inside
         // it to be speaking.
         _otrosRecientes.RemoveAll(o => hora - o.hora > VentanaVuelta);
@@ -83,7 +83,7 @@ public sealed class VigiaOtrosCallados
         if (mic > Umbral)
         {
             // Un turno nuevo si desde la última voz en el micro pasó más que una pausa.
-            if (_ultimaVozTuya is not { } desdeMic || hora - desdeMic - fuera > PausaTurno)
+            if (_ultimaVozTuya is not { } desdeMic || hora - desdeMic - transcurrido > PausaTurno)
                 _turnosTuyos++;
             _ultimaVozTuya = hora;
         }
@@ -94,13 +94,13 @@ public sealed class VigiaOtrosCallados
             // turns.
             if (hora - desdeOtros < _plazo || _turnosTuyos < Turnos) return false;
             Callados = true;
-            _remontado = hora;
+            _ultimoAviso = hora;
             return true;
         }
 
         // Once warned, the warning is repeated every two minutes until the other side speaks.
-        if (hora - _remontado < Repetir.TotalSeconds) return false;
-        _remontado = hora;
+        if (hora - _ultimoAviso < Repetir.TotalSeconds) return false;
+        _ultimoAviso = hora;
         return true;   // se repite pasado el plazo de repetir
     }
 }

@@ -58,7 +58,7 @@ public sealed class AppNucleoPruebas : ConNube
         Assert.Null(Avisos.ReunionDe(new Dictionary<string, string> { ["reunion"] = "no" }));
 
         var dados = new List<Aviso>();
-        new Avisos(dados.Add).Dar(new Aviso("a", "t", "x", rumbo: id));
+        new Avisos(dados.Add).Dar(new Aviso("a", "t", "x", reunion: id));
         Assert.Equal(id, dados.Single().Reunion);
         new Avisos(_ => throw new InvalidOperationException("notificaciones sin iniciar")).Dar(new Aviso("b", "t", "x"));
     }
