@@ -45,7 +45,7 @@ public sealed class CodificadorAac : ICodificador
         try
         {
             using var tipo = MediaFoundationEncoder.SelectMediaType(
-                AudioSubtypes.MFAudioFormat_AAC, new WaveFormat(48_000, 16, 1), Bitrate);
+                AudioSubtypes.MFAudioFormat_AAC, new WaveFormat(PistaEnDisco.Frecuencia, 16, 1), Bitrate);
             // Null from the selector means no AAC encoder for 48 kHz mono at this bitrate.
             return tipo is not null;
         }

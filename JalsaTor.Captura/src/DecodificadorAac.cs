@@ -18,24 +18,24 @@ public sealed class DecodificadorAac : IDecodificadorAac
     public short[] Decodificar(string aac)
     {
         // Target format for every output: 48 kHz, 16-bit, one channel, so 96,000 bytes per second.
-        var destino = new WaveFormat(48_000, 16, 1);
-        using var leido = new MediaFoundationReader(aac);
+        var destino = new WaveFormat(AudioDeLaReunion.Frecuencia, 16, 1);
+        using var lector = new MediaFoundationReader(aac);
         using var pcm = new MemoryStream();
         var tampon = new byte[64 * 1024];
 
         // When the file is already 48 kHz mono 16-bit, bytes are copied straight through and the
         // resampler is skipped.
-        if (leido.WaveFormat.Equals(destino))
+        if (lector.WaveFormat.Equals(destino))
         {
             int n;
-            while ((n = leido.Read(tampon, 0, tampon.Length)) > 0)
+            while ((n = lector.Read(tampon, 0, tampon.Length)) > 0)
                 pcm.Write(tampon, 0, n);
         }
         else
         {
             // Reader y remuestreador para audios que no vengan a 48 kHz mono, que
             // modelos y audios de internet haberlos, haylos.
-            using var remuestreador = new MediaFoundationResampler(leido, destino) { ResamplerQuality = 60 };
+            using var remuestreador = new MediaFoundationResampler(lector, destino) { ResamplerQuality = 60 };
             int n;
             // Reads until the resampler returns 0; partial reads are written with their real
             // length n.

@@ -299,14 +299,14 @@ public sealed class FuenteSalidas : IFuenteAudio, IDisposable
   void Convertir(Salida salida,WaveFormat formato,ReadOnlySpan<byte> bytes,bool silencio)
   {
     int bits=formato.BitsPerSample;
-    bool esDecimal=formato.Encoding==WaveFormatEncoding.IeeeFloat||(formato is WaveFormatExtensible ext&&ext.SubFormat==AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT);
-    int continuados=ConversorMuestras.AFloat(bytes,bits,esDecimal,silencio,ref salida.Muestras);
+    bool flotante=formato.Encoding==WaveFormatEncoding.IeeeFloat||(formato is WaveFormatExtensible ext&&ext.SubFormat==AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT);
+    int valores=ConversorMuestras.AFloat(bytes,bits,flotante,silencio,ref salida.Muestras);
     // Nothing is written to the mix when no samples came out of the conversion.
-    if(continuados==0)return;
+    if(valores==0)return;
 
     // Conversion to the common rate runs outside the mix lock. The lock covers only the hand-off
     // to the mixer.
-    var convertido=salida.Conversor.Procesar(salida.Muestras.AsSpan(0,continuados),salida.Formato,out var _);
+    var convertido=salida.Conversor.Procesar(salida.Muestras.AsSpan(0,valores),salida.Formato,out var _);
     using var _=_cerrojoMezcla.EnterScope();
     // Checked under the mix lock, the same lock Cerrar takes to mark it closed. This way a block
     // that was converted late cannot put a track back after the output was removed.

@@ -32,8 +32,8 @@ public sealed class FuenteWasapi : IFuenteAudio
     /// on other threads.
     /// </summary>
     private readonly Lock _cerrojo = new();
-    private NAudio.CoreAudioApi.MMDeviceEnumerator? _enumerador;
-    private NAudio.CoreAudioApi.MMDeviceNotificationClient? _avisos;
+    private MMDeviceEnumerator? _enumerador;
+    private MMDeviceNotificationClient? _avisos;
     private WasapiRecorder? _captura;
     private string? _idMontado;
     private FormatoAudio? _formatoMontado;
@@ -64,7 +64,7 @@ public sealed class FuenteWasapi : IFuenteAudio
             return;
         this._encendida = true;
         // The enumerator must outlive the notification client, so Parar disposes it last.
-        this._enumerador = new NAudio.CoreAudioApi.MMDeviceEnumerator();
+        this._enumerador = new MMDeviceEnumerator();
         this._avisos = this._enumerador.CreateNotificationClient(false);
         this._avisos.DefaultDeviceChanged += (_, e) =>
         {
@@ -300,7 +300,7 @@ public sealed class FuenteWasapi : IFuenteAudio
         catch (Exception) { }
     }
 
-    private void Datos(NAudio.Wave.WaveFormat f, FormatoAudio formato, ReadOnlySpan<byte> bytes, bool silencio,
+    private void Datos(WaveFormat f, FormatoAudio formato, ReadOnlySpan<byte> bytes, bool silencio,
         Almacen buffer)
     {
         // Float can be declared directly or as an extensible subformat; both cases must be
