@@ -176,13 +176,13 @@ internal sealed class Bandeja: IDisposable {
 
 	private void EnsenarMenu() {
 		var opciones = _menu();
-		var hm = CreatePopupMenu();
+		var menu = CreatePopupMenu();
 		for (int i = 0; i < opciones.Count; i++) {
 			var o = opciones[i];
 			// A null entry in the list becomes a separator and takes no id, but it still uses up
 			// its index.
-			if (o is null) { AppendMenu(hm, 0x0800u /* MF_SEPARATOR */, 0, null); continue; }
-			AppendMenu(hm, (o.Marcada ? 0x0008u /* MF_CHECKED */ : 0u)
+			if (o is null) { AppendMenu(menu, 0x0800u /* MF_SEPARATOR */, 0, null); continue; }
+			AppendMenu(menu, (o.Marcada ? 0x0008u /* MF_CHECKED */ : 0u)
 				| (o.Activa ? 0u : 0x0003u /* MF_GRAYED | MF_DISABLED */),
 				(uint)(i + 1), o.Texto);
 		}
@@ -194,16 +194,16 @@ internal sealed class Bandeja: IDisposable {
 		// error).
 		SetForegroundWindow(_ventana);
 		// TPM_RETURNCMD | TPM_NONOTIFY | TPM_RIGHTBUTTON
-		int e = TrackPopupMenuEx(hm, 0x0182u,
+		int elegida = TrackPopupMenuEx(menu, 0x0182u,
 			pt.X, pt.Y, _ventana, nint.Zero);
 		// El menú no se cierra bien si no se manda un mensaje
 		// inerte después.
 		PostMessage(_ventana, 0, nint.Zero, nint.Zero);
-		DestroyMenu(hm);
+		DestroyMenu(menu);
 		// Item ids are index plus one because zero means the menu was dismissed. Choosing the
 		// third entry returns 3, which maps back to index 2. Activa is checked again so a greyed
 		// entry never runs.
-		if (e > 0 && opciones[e - 1] is { Activa: true } s) s.Accion();
+		if (elegida > 0 && opciones[elegida - 1] is { Activa: true } opcion) opcion.Accion();
 	}
 
 	/// <summary>Entrada del menú de la bandeja.</summary>

@@ -35,13 +35,13 @@ internal static class DialogoEnvio
         var nota = new TextBox
         {
             Header = T.Nota, PlaceholderText = T.NotaEjemplo,
-            MinHeight = 88, MaxHeight = 160, MaxLength = 1000, AcceptsReturn = true,
+            MinHeight = 88, MaxHeight = 160, MaxLength = EnvioActa.MaximaNota, AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
         };
 
         // One checkbox per mail attachment type; only the default export starts checked.
         var casillas = Exportacion.AdjuntosCorreo.Select(a =>
-            (a, idioma: new CheckBox
+            (a, casilla: new CheckBox
             {
                 Content = T.Adjunto(a),
                 IsChecked = a == Exportacion.PorDefecto,
@@ -50,9 +50,9 @@ internal static class DialogoEnvio
 
         var adjuntos = new StackPanel { Spacing = 0 };
         adjuntos.Children.Add(Marca.Etiqueta(T.Adjuntos, "BodyStrongTextBlockStyle", false));
-        foreach (var (_, idioma) in casillas)
+        foreach (var (_, casilla) in casillas)
         {
-            adjuntos.Children.Add(idioma);
+            adjuntos.Children.Add(casilla);
         }
 
         var fallo = new InfoBar { Severity = InfoBarSeverity.Error, IsOpen = false, IsClosable = false };
@@ -60,7 +60,7 @@ internal static class DialogoEnvio
 
         var contenido = new StackPanel
         {
-            Spacing = 12, MinWidth = 380,
+            Spacing = Marca.Hueco, MinWidth = 380,
             Children = { paraMi, otras, pista, nota, adjuntos, cargando, fallo },
         };
 
@@ -112,7 +112,7 @@ internal static class DialogoEnvio
                 }
 
                 // More than ten extra addresses is refused before anything is sent.
-                if (leidas.Validas.Count > 10)
+                if (leidas.Validas.Count > EnvioActa.MaximoPara)
                 {
                     Fallo(fallo, T.DemasiadasDirecciones);
                     return;
@@ -135,9 +135,9 @@ internal static class DialogoEnvio
                     candado.IsEnabled = false;
                 }
 
-                foreach (var (_, idioma) in casillas)
+                foreach (var (_, casilla) in casillas)
                 {
-                    idioma.IsEnabled = false;
+                    casilla.IsEnabled = false;
                 }
 
                 dialogo.IsPrimaryButtonEnabled = false;
@@ -149,7 +149,7 @@ internal static class DialogoEnvio
                     // Only the attachments whose box is checked are sent; the list may be empty.
                     var enviado = await modelo.Nube.EnviarActa(
                         Guid.Parse(acta.Id), paraMi.IsChecked == true, leidas.Validas, EnvioActa.LimpiarNota(nota.Text), modelo.CorreoCuenta,
-                        adjuntos: casillas.Where(x => x.idioma.IsChecked == true).Select(x => x.a).ToList());
+                        adjuntos: casillas.Where(x => x.casilla.IsChecked == true).Select(x => x.a).ToList());
                     // The dialog's result is the count the cloud reports, not the number of
                     // addresses typed.
                     resultado = enviado.Enviados;
@@ -172,9 +172,9 @@ internal static class DialogoEnvio
                         candado.IsEnabled = true;
                     }
 
-                    foreach (var (_, idioma) in casillas)
+                    foreach (var (_, casilla) in casillas)
                     {
-                        idioma.IsEnabled = true;
+                        casilla.IsEnabled = true;
                     }
 
                     dialogo.IsPrimaryButtonEnabled = true;

@@ -41,7 +41,7 @@ internal static class Marca
         var pulsado = peligro ? RojoHondo : VerdeHondo;
         // In danger mode the hover colour is the same as the pressed colour; only the resting
         // state uses the lighter red.
-        var comoDefecto = peligro ? RojoHondo : VerdeClaro;
+        var alPasar = peligro ? RojoHondo : VerdeClaro;
 
         var boton = new Button
         {
@@ -53,17 +53,17 @@ internal static class Marca
         };
         // One foreground is used for all three states so the text never changes colour on hover or
         // press: white on red, dark text on green.
-        var fondo = peligro ? Microsoft.UI.Colors.White : Texto;
+        var primerPlano = peligro ? Microsoft.UI.Colors.White : Texto;
         foreach (var (clave, color) in new[]
         {
             ("ButtonBackground", peligro ? Rojo : Verde),
-            ("ButtonBackgroundPointerOver", comoDefecto),
+            ("ButtonBackgroundPointerOver", alPasar),
             ("ButtonBackgroundPressed", pulsado),
-            ("ButtonForeground", fondo),
-            ("ButtonForegroundPointerOver", fondo),
-            ("ButtonForegroundPressed", fondo),
+            ("ButtonForeground", primerPlano),
+            ("ButtonForegroundPointerOver", primerPlano),
+            ("ButtonForegroundPressed", primerPlano),
             ("ButtonBorderBrush", peligro ? Rojo : Verde),
-            ("ButtonBorderBrushPointerOver", comoDefecto),
+            ("ButtonBorderBrushPointerOver", alPasar),
             ("ButtonBorderBrushPressed", pulsado),
         })
         {

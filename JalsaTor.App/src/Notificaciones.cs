@@ -8,7 +8,7 @@ using Microsoft.Windows.AppNotifications.Builder;
 
 namespace JalsaTor.App;
 
-// Los avisos (cualidad A3): el sistema operativo los dibuja y el Windows de
+// Los avisos: el sistema operativo los dibuja y el Windows de
 // JalsaTor es de sobra para atenderlos.
 internal sealed class Notificaciones
 {

@@ -29,11 +29,11 @@ internal sealed class VentanaActa : VentanaMarca
 {
   private readonly StackPanel _contenido = new()
   {
-    Spacing = 12,
+    Spacing = Marca.Hueco,
     MaxWidth = 720,
     Padding = new Thickness(32, 8, 32, 24)
   };
-  private readonly StackPanel _cuerpo = new() { Spacing = 12 };
+  private readonly StackPanel _cuerpo = new() { Spacing = Marca.Hueco };
   private readonly Border _preguntaTarjeta;
   private readonly TextBlock _preguntaCuenta = Marca.Etiqueta("", "CaptionTextBlockStyle", atenuado: true);
   private readonly TextBlock _preguntaTexto = Marca.Etiqueta("", "BodyTextBlockStyle", atenuado: false);
@@ -182,18 +182,18 @@ internal sealed class VentanaActa : VentanaMarca
 
   private void Pintar(ActaLista a)
   {
-    var h = _cuerpo.Children;
-    h.Clear();
+    var hijos = _cuerpo.Children;
+    hijos.Clear();
     var titulo = Marca.Etiqueta(a.Titulo, "TitleTextBlockStyle", atenuado: false);
     titulo.IsTextSelectionEnabled = true;
-    h.Add(titulo);
+    hijos.Add(titulo);
     // "f" is the local long date with short time, in the user's culture.
-    var bajo = Marca.Etiqueta(a.Fecha.ToLocalTime().ToString("f"), "CaptionTextBlockStyle", atenuado: true);
-    bajo.Margin = new Thickness(0, -4, 0, 8);
-    h.Add(bajo);
-    if (a.Resumen.Length > 0) h.Add(Marca.Seccion(T.Resumen, new[] { a.Resumen }));
-    if (a.Acciones.Count > 0) h.Add(Acciones(a));
-    if (a.Decisiones.Count > 0) h.Add(Marca.Seccion(T.Decisiones, a.Decisiones));
+    var fecha = Marca.Etiqueta(a.Fecha.ToLocalTime().ToString("f"), "CaptionTextBlockStyle", atenuado: true);
+    fecha.Margin = new Thickness(0, -4, 0, 8);
+    hijos.Add(fecha);
+    if (a.Resumen.Length > 0) hijos.Add(Marca.Seccion(T.Resumen, new[] { a.Resumen }));
+    if (a.Acciones.Count > 0) hijos.Add(Acciones(a));
+    if (a.Decisiones.Count > 0) hijos.Add(Marca.Seccion(T.Decisiones, a.Decisiones));
   }
 
   private Border Acciones(ActaLista a)
@@ -434,8 +434,7 @@ internal sealed class VentanaActa : VentanaMarca
         // A transcript that isn't there yet is announced, not saved. The finally block still frees
         // the buttons.
         if (transcripcion is null) { Decir(T.SinTranscripcion); return; }
-        string c = TranscripcionLimpia.Texto(acta.Titulo, acta.Fecha.ToLocalTime().ToString("f"), null, transcripcion);
-        datos = System.Text.Encoding.UTF8.GetBytes(c);
+        datos = System.Text.Encoding.UTF8.GetBytes(TranscripcionLimpia.Texto(acta.Titulo, acta.Fecha.ToLocalTime().ToString("f"), null, transcripcion));
         nombre = acta.NombreArchivo("txt");
       }
       else

@@ -33,7 +33,7 @@ internal sealed class VentanaAjustes : VentanaMarca
         _volverAAbrir = volverAAbrir;
         Title = T.Ajustes;
 
-        _contenido = new StackPanel { Spacing = 12, MaxWidth = 640, Padding = new(32, 8, 32, 24) };
+        _contenido = new StackPanel { Spacing = Marca.Hueco, MaxWidth = 640, Padding = new(32, 8, 32, 24) };
         _cuenta = new StackPanel { Spacing = 8 };
         _plan = new StackPanel { Spacing = 8 };
         _ias = new StackPanel { Spacing = 8 };
@@ -171,10 +171,10 @@ internal sealed class VentanaAjustes : VentanaMarca
         if (_modelo.CorreoCuenta is null) return;       // sin cuenta no hay plan de nadie
         if (_modelo.Derecho is not { } d)               // aún no llegó
         {
-            var estoy = Fila();
-            estoy.Children.Add(new ProgressRing { IsActive = true, Width = 16, Height = 16 });
-            estoy.Children.Add(Marca.Etiqueta(T.MirandoPlan, "BodyTextBlockStyle", atenuado: true));
-            c.Add(estoy);
+            var mirando = Fila();
+            mirando.Children.Add(new ProgressRing { IsActive = true, Width = 16, Height = 16 });
+            mirando.Children.Add(Marca.Etiqueta(T.MirandoPlan, "BodyTextBlockStyle", atenuado: true));
+            c.Add(mirando);
             return;
         }
 

@@ -19,7 +19,7 @@ internal sealed class VentanaPanel : VentanaMarca
     private readonly PuertaActualizacion _puerta;
     private readonly Func<Guid?, Task> _abrirReunion;
     private readonly Action _abrirAjustes;
-    private readonly StackPanel _cuerpo = new() { Spacing = 12, Padding = new(32, 24, 32, 24) };
+    private readonly StackPanel _cuerpo = new() { Spacing = Marca.Hueco, Padding = new(32, 24, 32, 24) };
     private readonly List<Button> _botones = [];
     /// <summary>Lo escrito sigue ahí aunque la pantalla se repinte.</summary>
     private readonly TextBox _correo = new() { Header = T.Correo, PlaceholderText = T.CorreoEjemplo, InputScope = Teclado(Microsoft.UI.Xaml.Input.InputScopeNameValue.EmailSmtpAddress) };
