@@ -37,18 +37,18 @@ public static class Importacion
                 if (mono.Length == 0) return;
                 muestras += mono.Length;
                 // Time comes from samples written at 48 kHz: 96 000 samples stamp 2.0 s.
-                pista.Escribir(mono, muestras / 48_000d);
+                pista.Escribir(mono, (double)muestras / PistaEnDisco.Frecuencia);
                 if (total is { } t && progreso is not null)
                 {
                     // Progress is capped at 99% until the track is closed, then 100% is reported;
                     // it is only sent when the whole percent changes.
-                    int porcentaje = (int)Math.Min(99, muestras / (48_000d * t) * 100);
+                    int porcentaje = (int)Math.Min(99, muestras / (PistaEnDisco.Frecuencia * t) * 100);
                     if (porcentaje != ultimo) progreso.Report((ultimo = porcentaje) / 100d);
                 }
             }, ct);
             await pista.Cerrar();
             progreso?.Report(1);
-            return muestras / 48_000d;
+            return (double)muestras / PistaEnDisco.Frecuencia;
         }
         finally
         {
