@@ -306,21 +306,21 @@ internal sealed class VentanaActa : VentanaMarca
       (indice, texto) => _modelo.Nube.Responder(id, indice, texto));
     // This paints again before waiting, so the buttons and ring show the send in progress.
     PintarPregunta();
-    ActaLista? relavado = await envio;
+    ActaLista? actualizada = await envio;
     // Ensenar replaces _preguntas for each acta. A different reference means this answer belongs
     // to an acta no longer shown, so the result is dropped without painting.
     if (!ReferenceEquals(_preguntas, p)) return; // otra reunión, ya no es esta vista
-    if (relavado is not null)
+    if (actualizada is not null)
     {
       // Lo marcado mientras tanto gana: la casilla manda sobre lo que trae el servidor.
       ActaLista? visible = _acta;
       // Ticks are copied by position only when both lists have the same length. If the server
       // changed the number of actions, its own ticks are kept.
-      if (visible is not null && visible.Acciones.Count == relavado.Acciones.Count)
-        for (int i = 0; i < relavado.Acciones.Count; i++)
-          relavado.Acciones[i].Hecha = visible.Acciones[i].Hecha;
-      _acta = relavado;
-      Pintar(relavado);
+      if (visible is not null && visible.Acciones.Count == actualizada.Acciones.Count)
+        for (int i = 0; i < actualizada.Acciones.Count; i++)
+          actualizada.Acciones[i].Hecha = visible.Acciones[i].Hecha;
+      _acta = actualizada;
+      Pintar(actualizada);
     }
     else if (p.NoGuardada is { } perdida)
     {
@@ -354,14 +354,14 @@ internal sealed class VentanaActa : VentanaMarca
       (T.DescargarTranscripcion, QueExportar.Transcripcion)
     })
     {
-      var cuenta = new MenuFlyoutSubItem { Text = titulo };
+      var submenu = new MenuFlyoutSubItem { Text = titulo };
       foreach (FormatoExportar formato in Exportacion.Formatos(que))
       {
         var elemento = new MenuFlyoutItem { Text = T.Formato(formato) };
         elemento.Click += (_, _) => _ = Descargar(que, formato);
-        cuenta.Items.Add(elemento);
+        submenu.Items.Add(elemento);
       }
-      menu.Items.Add(cuenta);
+      menu.Items.Add(submenu);
     }
     var audio = new MenuFlyoutItem { Text = T.DescargarAudio };
     audio.Click += (_, _) => _ = DescargarAudio();
@@ -400,8 +400,8 @@ internal sealed class VentanaActa : VentanaMarca
     try
     {
       // Si se descarta el aviso no se dice nada.
-      if (await DialogoEnvio.Mostrar(Content.XamlRoot, _modelo, a) is { } visibles)
-        Decir(T.EnviadaA(visibles));
+      if (await DialogoEnvio.Mostrar(Content.XamlRoot, _modelo, a) is { } enviados)
+        Decir(T.EnviadaA(enviados));
     }
     finally { Ocupar(false); }
   }
@@ -524,7 +524,7 @@ internal sealed class VentanaActa : VentanaMarca
       EstadoAudioServidor estado = await _modelo.Nube.EstadoAudio(Guid.Parse(acta.Id));
       // The audio state arrives late. If another acta was shown while waiting, the result is
       // discarded so it doesn't overwrite the new acta's line.
-      if (_acta?.Id != acta.Id) return; // otra acta o relavado mientras esperábamos
+      if (_acta?.Id != acta.Id) return; // otra acta o actualizada mientras esperábamos
       _estadoAudio = estado;
       _audioTexto.Text = estado.Borrado
         ? T.AudioBorrado
@@ -596,16 +596,16 @@ internal sealed class VentanaActa : VentanaMarca
 
   private async Task<string?> Elegir(string nombre, string tipo, string extension)
   {
-    var picker = new FileSavePicker
+    var selector = new FileSavePicker
     {
       SuggestedFileName = nombre,
       SuggestedStartLocation = PickerLocationId.DocumentsLibrary
     };
     // One file type is offered, so the chosen name carries that extension.
-    picker.FileTypeChoices.Add(tipo, new List<string> { extension });
-    InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
-    // The path is null when the user cancels the picker.
-    try { return (await picker.PickSaveFileAsync())?.Path; }
+    selector.FileTypeChoices.Add(tipo, new List<string> { extension });
+    InitializeWithWindow.Initialize(selector, WindowNative.GetWindowHandle(this));
+    // The path is null when the user cancels the selector.
+    try { return (await selector.PickSaveFileAsync())?.Path; }
     catch (System.Runtime.InteropServices.COMException e)
     {
       Registro.Escribir("selector de guardado: " + e.GetType().Name);

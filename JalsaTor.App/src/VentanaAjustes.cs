@@ -45,9 +45,7 @@ internal sealed class VentanaAjustes : VentanaMarca
         _contenido.Children.Add(Seccion(T.IdiomaTitulo, Idiomas()));
 
         // En un panel scrollable: el contenido crece con las IAs y no ha de empujar la ventana.
-        var scroll = new ScrollViewer { Content = _contenido };
-
-        Montar(scroll);
+        Montar(new ScrollViewer { Content = _contenido });
 
         _mirarIas = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
         _mirarIas.Tick += (_, _) => MirarIas();
